@@ -4,7 +4,7 @@ using LANNOLOR.Amelia.DataModule.Services.DataSource;
 using LANNOLOR.Amelia.DataModule.Services.DataSource.DataTypes;
 using LANNOLOR.Amelia.DataModule.Services.DataSource.Interfaces;
 using LANNOLOR.Mike1D.AmeliaBridge;
-using LANNOLOR.Mike1D.AmeliaBridge.DataValidator;
+using static LANNOLOR.Mike1D.AmeliaBridge.DataValidator;
 using LANNOLOR.Mike1D.ADDataAccess;
 using LANNOLOR.Mike1D.ControlModule;
 using LANNOLOR.Mike1D.Generic;

@@ -4,8 +4,7 @@ namespace LANNOLOR.Mike1D.Amelia
     using LANNOLOR.Amelia.DataModule.Services.DataSource.DataTypes;
     using LANNOLOR.Generic.MikeZero;
     using LANNOLOR.Mike1D.AmeliaBridge;
-    using LANNOLOR.Mike1D.AmeliaBridge.DataValidator;
-    using LANNOLOR.Mike1D.Amelia.AmeliaUtilities;
+    using static LANNOLOR.Mike1D.AmeliaBridge.DataValidator;
     using LANNOLOR.Mike1D.CrossSectionModule;
     using LANNOLOR.Mike1D.Generic;
     using System;

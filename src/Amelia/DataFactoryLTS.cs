@@ -8,7 +8,7 @@ using LANNOLOR.Mike1D.Generic;
 using LANNOLOR.Mike1D.Mike1DDataAccess;
 using LANNOLOR.Mike1D.CrossSectionModule;
 using LANNOLOR.Mike1D.AmeliaBridge;
-using LANNOLOR.Mike1D.AmeliaBridge.DataValidator;
+using static LANNOLOR.Mike1D.AmeliaBridge.DataValidator;
 
 namespace LANNOLOR.Mike1D.Amelia
 {

@@ -4,7 +4,7 @@ using LANNOLOR.Amelia.DataModule.Services;
 using LANNOLOR.Amelia.DataModule.Services.DataSource.DataTypes;
 using LANNOLOR.Generic.MikeZero;
 using LANNOLOR.Mike1D.AmeliaBridge;
-using LANNOLOR.Mike1D.AmeliaBridge.DataValidator;
+using static LANNOLOR.Mike1D.AmeliaBridge.DataValidator;
 using LANNOLOR.Mike1D.CrossSectionModule;
 using LANNOLOR.Mike1D.Generic;
 using LANNOLOR.Mike1D.HDParameterDataAccess;
@@ -17,9 +17,12 @@ using Coordinate = LANNOLOR.Mike1D.Generic.Spatial.Geometry.Coordinate;
 using ICoordinate = GeoAPI.Geometries.ICoordinate;
 using ILineString = GeoAPI.Geometries.ILineString;
 using IPoint = GeoAPI.Geometries.IPoint;
+using DataSource = LANNOLOR.Amelia.DataModule.Services.DataSource;
 
 namespace LANNOLOR.Mike1D.Amelia
 {
+    using Math = System.Math;
+
     class DataFactoryNetwork : DataFactoryBase
     {
         #region properties

@@ -24,6 +24,8 @@ using GeoAPI.Geometries;
 
 namespace LANNOLOR.Mike1D.Amelia
 {	
+	using Math = System.Math;
+
 	internal class DataFactoryRainfallRunoff : DataFactoryBase
 	{
 		private RainfallRunoffData _rainfallRunoffData;
