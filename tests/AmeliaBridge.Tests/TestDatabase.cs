@@ -40,11 +40,19 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
         public Diagnostics Diagnostics { get; private set; }
 
         /// <summary>
-        /// Adds one row; each property of <paramref name="row"/> is a column.
+        /// Adds one row; each property of the given objects is a column, and a later object's value
+        /// replaces an earlier one's.
         /// </summary>
-        public TestDatabase Insert(string table, object row)
+        public TestDatabase Insert(string table, params object[] row)
         {
-            var values = row.GetType().GetProperties().ToDictionary(p => p.Name, p => p.GetValue(row));
+            var values = new Dictionary<string, object>();
+            foreach (object part in row.Where(p => p != null))
+            {
+                foreach (var property in part.GetType().GetProperties())
+                {
+                    values[property.Name] = property.GetValue(part);
+                }
+            }
             if (!_columns.TryGetValue(table, out HashSet<string> columns))
             {
                 columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
