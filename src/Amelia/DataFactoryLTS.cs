@@ -347,6 +347,7 @@ namespace LANNOLOR.Mike1D.Amelia
                             break;
                         case 2:
                             resultSpecificationItem.LocationType = LTSNetworkLocationTypes.NodeSelection;
+                            resultSpecificationItem.LocationId = ltsResultLocal.StatLocation;
                             resultSpecificationItem.LocationIdList = LANNOLOR.Mike1D.AmeliaBridge.AmeliaBridge.GetSelectionForTable(_dataSource, resultSpecificationItem.LocationId, "msm_Node");
                             break;
                         case 3:
@@ -364,6 +365,7 @@ namespace LANNOLOR.Mike1D.Amelia
                             break;
                         case 2:
                             resultSpecificationItem.LocationType = LTSNetworkLocationTypes.Link;
+                            resultSpecificationItem.LocationId = ltsResultLocal.StatLocation;
                             resultSpecificationItem.LocationIdList = LANNOLOR.Mike1D.AmeliaBridge.AmeliaBridge.GetSelectionForTable(_dataSource, resultSpecificationItem.LocationId, "msm_Link");
                             break;
                         case 3:

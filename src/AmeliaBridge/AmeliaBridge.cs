@@ -97,9 +97,13 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
             {
                 if (generateJobListObject is bool)
                 {
-                    // A boolean option maps to Generate or Skip. Any other value that is present,
-                    // whatever it is, means Generate.
+                    // A boolean option maps to Generate or Skip, an option given as the enum keeps
+                    // its own value, and any other value that is present means Generate.
                     generateJobList = (bool) generateJobListObject ? GenerateJobListOption.Generate : GenerateJobListOption.Skip;
+                }
+                else if (generateJobListObject is GenerateJobListOption)
+                {
+                    generateJobList = (GenerateJobListOption) generateJobListObject;
                 }
                 else
                 {
