@@ -476,6 +476,8 @@ namespace LANNOLOR.Mike1D.CrossSectionModule
     {
         public CrossSectionData Open(Connection connection, IDiagnostics diagnostics)
         {
+            // The file handed must exist: opening it throws when not.
+            System.IO.File.OpenRead(connection.FilePath.FullFilePath).Dispose();
             return new CrossSectionData();
         }
     }

@@ -50,7 +50,7 @@ namespace LANNOLOR.Mike1D.Amelia
             }
             else
             {
-                Connection connection = new Connection { BridgeName = "xns11", FilePath = { Path = "" } };
+                Connection connection = new Connection { BridgeName = "xns11", FilePath = { Path = xns11FilePath } };
                 CrossSectionDataFactory crossSectionDataFactory = new CrossSectionDataFactory();
                 _crossSections = crossSectionDataFactory.Open(connection, _diagnostics);
             }
