@@ -31,6 +31,8 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
             FilePath = Path.Combine(Folder, "model.sqlite");
             _connection = new SqliteConnection("Data Source=" + FilePath + ";Pooling=False");
             _connection.Open();
+            // No waiting for the disk after each row: the file only has to outlive the test.
+            Execute("PRAGMA journal_mode = MEMORY; PRAGMA synchronous = OFF");
         }
 
         public string Folder { get; }
