@@ -497,7 +497,7 @@ namespace LANNOLOR.Mike1D.Amelia
                             break;
 
                         case 4:
-                            checker.Check(material.HWCoef, "HWCoef");
+                            materialChecker.Check(material.HWCoef, "HWCoef");
                             flowResistance.ResistanceValue = (double)material.HWCoef;
                             flowResistance.Formulation = ResistanceFormulation.HazenWilliamsC;
                             ok = true;
@@ -582,19 +582,19 @@ namespace LANNOLOR.Mike1D.Amelia
 
                 case muDMCrossSectionRawDataType.XZOpen:
                 case muDMCrossSectionRawDataType.XZRMOpen:
-                    // Open XZ sections are built using the Description field as the name, while
-                    // the other types use MUID.
-                    xsFactory.BuildOpen(CS.Description);
+                case muDMCrossSectionRawDataType.ProcessedOpen:
+                    xsFactory.BuildOpen(CS.MUID);
                     break;
 
                 case muDMCrossSectionRawDataType.XZClosed:
+                case muDMCrossSectionRawDataType.ProcessedClosed:
                     xsFactory.BuildPolygon(CS.MUID);
                     xsFactory.SetTopExtension(doRecalculate ? TopExtensionType.ClosedOnBothSides : TopExtensionType.ClosedOnOneSide);
                     break;
 
                 default:
-                    // Processed types and unknown values end up here; the exception is caught by
-                    // the per-link handler in CreateCrossSectionData and reported for that link.
+                    // Unknown values end up here; the exception is caught by the per-link
+                    // handler in CreateCrossSectionData and reported for that link.
                     throw new Mike1DException("Unknown xs type");
             }
 
