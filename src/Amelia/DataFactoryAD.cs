@@ -357,9 +357,8 @@ namespace LANNOLOR.Mike1D.Amelia
                     // TSTypeNo 1 selects fixed times, and every other value, null included,
                     // selects EPS times.
                     forcing.Timetype = elForcing.TSTypeNo == 1 ? EcoLabForcing.TimeTypes.FixedTimes : EcoLabForcing.TimeTypes.EpsTimes;
-                    // This path is built without the base path, so unlike template files it is not
-                    // resolved against the project location.
-                    forcing.TsFileName = new FilePath(elForcing.TSFileName);
+                    // Resolved against the base path, as the template files are.
+                    forcing.TsFileName = new FilePath(elForcing.TSFileName, _baseFilePath);
                     forcing.TsItemNumber = elForcing.TSItemNo ?? 0;
                     forcing.IsGlobal = true;
 
@@ -512,9 +511,9 @@ namespace LANNOLOR.Mike1D.Amelia
 
                 switch (dispersionLocal.ConnectionTypeNo)
                 {
-                    // Here ConnectionTypeNo 1 is a single link and 2 is a link list, which differs
-                    // from the numbering used for initial conditions.
-                    case 1:
+                    // ConnectionTypeNo 2 is a single link and 3 is a link list, as for initial
+                    // conditions.
+                    case 2:
                         {
                             // A duplicate link is reported, but the add is still attempted, so
                             // what happens to the earlier value depends on AddGlobalReachValue.
@@ -525,7 +524,7 @@ namespace LANNOLOR.Mike1D.Amelia
                             _adData.DispersionParameters.AddGlobalReachValue(dispersionLocal.LinkID, reachPars);
                             break;
                         }
-                    case 2:
+                    case 3:
                         {
                             List<string> selectedReaches = AmeliaBridge.GetSelectionForTable(_dataSource, dispersionLocal.LinkListFile, msm_Link.TableName);
                             foreach (string selectedReach in selectedReaches)

@@ -211,6 +211,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                         mike1DData.UseAD = true;
 
                         var adDataFactory = new DataFactoryAD();
+                        adDataFactory.FilePath = filePath;
                         bool includeEL = DataFactoryBase.IsDefined(project.ELComputationNo) && project.ELComputationNo != 0;
                         adDataFactory.CreateAdvectionDispersionData(diagnostics, dataSource, includeEL, project.ELIntegrationNo ?? 0);
                         mike1DData.ADComponentData = adDataFactory.ADComponentData;
