@@ -301,7 +301,7 @@ namespace LANNOLOR.Mike1D.Amelia
                 coordinateList.Add(Coordinate.CreateXYZM(startnode.XCoordinate, startnode.YCoordinate, 0.0, 0.0));
 
                 //Get points of linestring:
-                byte[] wkb = _dataSource.GetGeometry("msm_Link", inlet.MUID);
+                byte[] wkb = _dataSource.GetGeometry("msm_CurbInlet", inlet.MUID);
                 ILineString lineString = GeoAPIHelper.GetILineStringFromWKB(wkb, false);
 
                 //Use linestring points, if any, but first and last are connections to startnode and endnode, so these are skipped
@@ -879,9 +879,9 @@ namespace LANNOLOR.Mike1D.Amelia
                         checker.Check(msmWeir.CrestWidth, "CrestWidth");
 
                         var overflowFormula = new OverFlowFormula();
-                        // Always false here, because an empty end node was already replaced by a
-                        // synthetic outlet id.
-                        overflowFormula.Outlet = string.IsNullOrEmpty(reach.EndConnection.NodeId);
+                        // An empty end node was already replaced by a synthetic outlet id, so the
+                        // flag comes from the row.
+                        overflowFormula.Outlet = !outlet;
                         overflowFormula.Delhs = 0.0;
                         overflowFormula.CrestType = OverFlowFormulaCrestTypes.BroadCrested;
                         overflowFormula.TransitionCoefficient = 0;
@@ -1861,8 +1861,7 @@ namespace LANNOLOR.Mike1D.Amelia
                 if (!isWeir && DataFactoryCrossSections.GetCrossSectionType(dbCrossSection) != muDMCrossSectionRawDataType.XZClosed)
                 {
                     _diagnostics.Error(new DiagnosticItemID("MU_ERR_OnlyXZClosedInOrifice", crossSectionId));
-                    // This stops processing every remaining orifice, not just the current one.
-                    break;
+                    continue;
                 }
 
                 var polygon = new Polygon();

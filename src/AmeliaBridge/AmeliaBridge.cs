@@ -537,6 +537,12 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                 dataFactoryControl.AddLinkRegulationControls(dataSource, diagnostics);
 
                 mike1DData.ControlData = dataFactoryControl.ControlData;
+                if (mike1DData.UseHD)
+                {
+                    // Pumps with a wet well set point each get their own state machine with a PID
+                    // action.
+                    AddControlsFromPumpsWithWellSetPoint(mike1DData, dataFactoryNetwork.PumpsWithWetWellSetPoint);
+                }
                 if (mike1DData.ControlData != null)
                 {
                     foreach (var stateMachine in mike1DData.ControlData.ControlStateMachines)
@@ -544,17 +550,13 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                         for (int i = 0; i < stateMachine.States.Count; i++)
                         {
                             // State strategy ids are numbered from 1 in state order. This also
-                            // covers the PID controls added below.
+                            // covers the PID controls added above.
                             stateMachine.States[i].StrategyId = i + 1;
                         }
                     }
                 }
                 if (mike1DData.UseHD)
                 {
-                    // Pumps with a wet well set point each get their own state machine with a PID
-                    // action.
-                    AddControlsFromPumpsWithWellSetPoint(mike1DData, dataFactoryNetwork.PumpsWithWetWellSetPoint);
-
                     foreach (var removableStructureLocation in dataFactoryControl.RemovableStructureLocations)
                     {
                         mike1DData.Network.StructureCollection.RemovableStructureLocations.Add(removableStructureLocation);
