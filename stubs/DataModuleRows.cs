@@ -167,6 +167,7 @@ namespace LANNOLOR.Amelia.DataModule.Services.DataSource.DataTypes
         public double? ModelC2ILoss { get; set; }
         public double? ModelC2ImperviousArea { get; set; }
         public double? ModelC2LagTime { get; set; }
+        public int? ModelC2LocalNo { get; set; }
         public string ModelC2ParCID { get; set; }
         public double? ModelC2RedFactor { get; set; }
         public double? ModelCLength { get; set; }

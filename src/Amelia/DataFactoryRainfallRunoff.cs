@@ -166,13 +166,10 @@ namespace LANNOLOR.Mike1D.Amelia
 						c = PopulateRDIUHM(dmCatchment, area, center, geom);
 						break;
 					case 10:    // Rainfall dependend I&I (NAAMimic)
-						// Cases 10 and 11 pass linear reservoir sub-types 3 and 4. PopulateRunoffC
-						// only sets model-specific values for types 5 and 6, so these get just the
-						// shared settings.
-						c = PopulateRDIC(dmCatchment, area, 3, center, geom);
+						c = PopulateRDIC(dmCatchment, area, 5, center, geom);
 						break;
 					case 11:	// Rainfall dependent I&I (NLConcept)
-						c = PopulateRDIC(dmCatchment, area, 4, center, geom);
+						c = PopulateRDIC(dmCatchment, area, 6, center, geom);
 						break;
 
 					default:
@@ -566,10 +563,6 @@ namespace LANNOLOR.Mike1D.Amelia
             return catchmentCombined;
         }
 
-        /// <summary>
-        /// Unlike the other combinations, the linear reservoir part keeps its own wet-period time
-        /// step here instead of the fast step.
-        /// </summary>
         private ICatchmentData PopulateRDIC(MuDMCatchment muDMCatchment, double area, int modelType, Coordinate centerPoint, CoordinateList geometry)
         {
             ICatchmentNamData rdi = PopulateRDI(muDMCatchment, area);
@@ -579,13 +572,12 @@ namespace LANNOLOR.Mike1D.Amelia
                 rdi.Name = (rdi.Name + " - RDI");
                 rdi.CenterPoint = centerPoint;
                 rdi.CatchmentGeometry = geometry;
-                // The linear reservoir part is given the same suffix text as the kinematic wave
-                // variant.
-                runoffC.Name = (runoffC.Name + " - Kinematic wave (B)");
+                runoffC.Name = (runoffC.Name + " - Linear reservoir (C)");
             }
 
             runoffC.CenterPoint = centerPoint;
             runoffC.CatchmentGeometry = geometry;
+            runoffC.TimeStep = TimeSpan.FromSeconds(GetRainfallRunoffFastTimeStep());
 
 
             if (rdi == null)
@@ -738,7 +730,7 @@ namespace LANNOLOR.Mike1D.Amelia
             if (muDMCatchment.RdiiNo == 0 && muDMCatchment.RdiiNo != null)
                 return null;
 	        rdi.Area *= (muDMCatchment.RdiiArea ?? 0)/100.0;
-            rdi.TimeStep = TimeSpan.FromSeconds(_project.RDIIDtSRCHour.GetValueOrDefault());
+            rdi.TimeStep = TimeSpan.FromHours(_project.RDIIDtSRCHour.GetValueOrDefault());
             string filter = string.Format("MUID = '{0}'", EscapeSqlValue(muDMCatchment.ParRdiiID));
             IEnumerable<msm_HParRDII> parameterRows = _dataSource.GetRowsWhere<msm_HParRDII>(filter);
             if (parameterRows.Any())
@@ -843,9 +835,7 @@ namespace LANNOLOR.Mike1D.Amelia
             else if (rainfallRunoffModelType == 6)
             {
                 var par = _dataSource.Get<MsmHParC>(muDMCatchment.ModelC2ParCID);
-                // The C2 branch decides local versus shared parameters from the C1 local number,
-                // but reads its values from the C2 fields.
-                if (muDMCatchment.ModelC1LocalNo == 1 && muDMCatchment.ModelC1LocalNo != null)
+                if (muDMCatchment.ModelC2LocalNo == 1 && muDMCatchment.ModelC2LocalNo != null)
                 {
                     if(par != null)
                     {
@@ -854,7 +844,7 @@ namespace LANNOLOR.Mike1D.Amelia
                         catchment.ReductionFactor = par.Rfactor ?? 0;
                     }
                 }
-                else if (muDMCatchment.ModelC1LocalNo == 2 && muDMCatchment.ModelC1LocalNo != null)
+                else if (muDMCatchment.ModelC2LocalNo == 2 && muDMCatchment.ModelC2LocalNo != null)
                 {
                     catchment.InitialLossMax = (muDMCatchment.ModelC2ILoss ?? 0);
                     catchment.LagTime = (muDMCatchment.ModelC2LagTime ?? 0);
