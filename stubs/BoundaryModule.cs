@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using LANNOLOR.Mike1D.Generic;
+using LANNOLOR.Mike1D.Mike1DDataAccess;
 
 namespace LANNOLOR.Mike1D.BoundaryModule
 {
@@ -78,11 +79,29 @@ namespace LANNOLOR.Mike1D.BoundaryModule
         }
     }
 
+    // A boundary value read from a time series: the entry registered with the time-series buffer.
+    public class BoundaryItemTimeSeries
+    {
+        public TimeSeriesBufferItem TimeSeries { get; set; }
+    }
+
+    // The value (a BoundaryItemConstant or BoundaryItemTimeSeries) of one component of a load.
+    public class BoundaryComponent
+    {
+        public string ComponentId { get; set; }
+
+        public object Item { get; set; }
+    }
+
     public class PointSourceBoundary : IPointSourceBoundary
     {
         public string BoundaryID { get; set; }
 
         public IList<string> NodeLocations { get; } = new List<string>();
+
+        public IList<object> Items { get; } = new List<object>();
+
+        public IList<BoundaryComponent> Components { get; } = new List<BoundaryComponent>();
     }
 
     public class CatchmentSourceBoundary : ICatchmentSourceBoundary
@@ -91,12 +110,16 @@ namespace LANNOLOR.Mike1D.BoundaryModule
 
         public CatchmentSourceBoundaryTypes CatchmentSourceBoundaryType { get; set; }
 
+        public IList<object> Items { get; } = new List<object>();
+
         public IList<object> Components { get; } = new List<object>();
     }
 
     public class CatchmentComponentSourceBoundary
     {
         public IList<string> CatchmentIds { get; } = new List<string>();
+
+        public IList<object> Components { get; } = new List<object>();
     }
 
     public class CatchmentSourceBoundaryCollection : List<ICatchmentSourceBoundary>, ICatchmentSourceBoundaries
@@ -106,6 +129,10 @@ namespace LANNOLOR.Mike1D.BoundaryModule
     public class GlobalSourceBoundary : IGlobalSourceBoundary
     {
         public GlobalSourceBoundaryTypes GlobalSourceBoundaryType { get; set; }
+
+        public IList<object> Items { get; } = new List<object>();
+
+        public IList<object> Components { get; } = new List<object>();
     }
 
     public class OpenSourceBoundary

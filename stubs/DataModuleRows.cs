@@ -119,6 +119,29 @@ namespace LANNOLOR.Amelia.DataModule.Services.DataSource.DataTypes
         public double? MinDispCoef { get; set; }
     }
 
+    public class msm_BBoundary
+    {
+        public int? ApplyBoundaryNo { get; set; }
+        public string CatchID { get; set; }
+        public int? ConnectionTypeNo { get; set; }
+        public string ListID { get; set; }
+        public string MUID { get; set; }
+        public string NodeID { get; set; }
+        public int? TypeNo { get; set; }
+    }
+
+    public class msm_BItem
+    {
+        public string BoundaryID { get; set; }
+        public string ComponentID { get; set; }
+        public double? ConstantValue { get; set; }
+        public string MUID { get; set; }
+        public string TimeseriesName { get; set; }
+        public string TSConnection { get; set; }
+        public int? TypeNo { get; set; }
+        public int? VariationNo { get; set; }
+    }
+
     public class msm_CatchCon
     {
         public string CatchID { get; set; }

@@ -22,9 +22,25 @@ namespace LANNOLOR.Mike1D.Mike1DDataAccess
         Mike1DData Open(IConnection connection, IDiagnostics diagnostics);
     }
 
-    // Time series the boundaries read from; empty for now.
+    // Time series the boundaries read from: the file and item of each registered one, in order;
+    // no file is read.
     public class TimeSeriesBuffer
     {
+        public IList<TimeSeriesBufferItem> Items { get; } = new List<TimeSeriesBufferItem>();
+
+        public TimeSeriesBufferItem Register(IFilePath filePath, string itemName)
+        {
+            var item = new TimeSeriesBufferItem { FilePath = filePath, ItemName = itemName };
+            Items.Add(item);
+            return item;
+        }
+    }
+
+    public class TimeSeriesBufferItem
+    {
+        public IFilePath FilePath { get; set; }
+
+        public string ItemName { get; set; }
     }
 
     public class TimeStepping
