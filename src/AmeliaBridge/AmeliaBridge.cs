@@ -480,7 +480,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                         rainfallRunoffResults.Connection.FilePath = new FilePath(rainfallProject.RRName);
                     }
 
-                    if (rainfallProject.RROutputNo <= 2)
+                    if (rainfallProject.RROutputNo == null || rainfallProject.RROutputNo <= 2)
                     {
                         // RR results get an "RR" suffix so they do not overwrite the HD result
                         // file of the same project and scenario.

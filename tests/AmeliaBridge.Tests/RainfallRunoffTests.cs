@@ -140,9 +140,10 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
 
         [Theory]
         [InlineData(1, 3, 1, "RainBaseRR.res1d", "RainBaseRR_ErrorLog.html", "RainBaseRRAdd.res1d")]
+        [InlineData(null, 3, 0, "RainBaseRR.res1d", "RainBaseRR_ErrorLog.html", null)]
         [InlineData(2, 3, 0, @"res\RainBaseRR.res1d", @"res\RainBaseRR_ErrorLog.html", null)]
         [InlineData(3, 9, 0, "out/Mine.res1d", "out/Mine_ErrorLog.html", "RainBaseRRAdd.res1d")]
-        public void NamesTheRRResultFiles(int outputNo, int modelNo, int extraOutput, string results, string errorLog, string additional)
+        public void NamesTheRRResultFiles(int? outputNo, int modelNo, int extraOutput, string results, string errorLog, string additional)
         {
             using (var db = RRModel(new TestDatabase(), 1, new { RROutputNo = outputNo, RRFolderPath = "res", RRName = "out/Mine.res1d" }))
             {
