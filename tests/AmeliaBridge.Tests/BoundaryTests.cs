@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using LANNOLOR.Mike1D.BoundaryModule;
 using LANNOLOR.Mike1D.Mike1DDataAccess;
+using LANNOLOR.Mike1D.ResultDataAccess;
 using Xunit;
 
 namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
@@ -13,9 +14,9 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
         /// The network of OpenTests (N1, N2), an active RR project and the time-area catchment C1,
         /// run in the given mode (0 HD, 1 RR, 2 HD with RR).
         /// </summary>
-        private static TestDatabase Model(int runEngineMode)
+        private static TestDatabase Model(int runEngineMode, object project = null)
         {
-            return OpenTests.Network(OpenTests.HDModel())
+            return OpenTests.Network(OpenTests.HDModel(project))
                 .Insert("m_Configuration", new { MUID = "RunEngineMode", ValueInt = runEngineMode })
                 .Insert("m_Configuration", new { MUID = "RUNOFF_A_INITLOSS_RECOVER", ValueDouble = 1.0 })
                 .Insert("msm_RRProject", new { MUID = "Rain", ScenarioID = "Base", ActiveProject = 1, ComputationBegin = new DateTime(2020, 1, 1), ComputationEnd = new DateTime(2020, 1, 2), TADt = 60.0 })
@@ -140,6 +141,27 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
                 Assert.Equal(catchmentId, data.BoundaryData.CatchmentSourceBoundaries.SingleOrDefault()?.CatchmentIds.Single());
                 Assert.Equal(connectionTypeNo == 1, data.BoundaryData.GetGlobalSource(GlobalSourceBoundaryTypes.InterFlowToSurface) != null);
                 Assert.Equal(twinAdded, data.RainfallRunoffData.Catchments.Find("C1CatchmentDischarge") != null);
+                Assert.Equal(twinAdded ? "RainBaseCatchmentDischarge.res1d" : null,
+                    data.ResultSpecifications.SingleOrDefault(r => r.Type == ResultSpecificationTypes.CatchmentDischargeRainfallRunoff)?.Connection.FilePath.FileName);
+            }
+        }
+
+        /// <summary>
+        /// A component carried by a ground-water recharge load reaches the catchment discharges,
+        /// which then get transport results of their own.
+        /// </summary>
+        [Fact]
+        public void AComponentOnADischargeLoadGetsTransportResults()
+        {
+            using (TestDatabase db = Model(2, new { ADComputationNo = 1 }))
+            {
+                db.Insert("msm_ADComponent", new { MUID = "BOD", TypeNo = 3 });
+                Load(db, "Load", OnCatchment(2), 4);
+                db.Insert("msm_BItem", new { MUID = "Load_8", BoundaryID = "Load", TypeNo = 8, VariationNo = 1, ConstantValue = 1.0, ComponentID = "BOD" });
+
+                Mike1DData data = db.Open();
+
+                Assert.Contains(data.ResultSpecifications, r => r.Id == "CatchmentDischargeADResults");
             }
         }
 
