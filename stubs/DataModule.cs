@@ -60,7 +60,8 @@ namespace LANNOLOR.Amelia.DataModule.Services.DataSource
 
         public T Get<T>(string muid)
         {
-            return GetRows<T>("MUID = @muid", muid).FirstOrDefault();
+            // No row matches a null MUID (as MUID = NULL in SQL); the query would lack its parameter.
+            return muid == null ? default(T) : GetRows<T>("MUID = @muid", muid).FirstOrDefault();
         }
 
         public List<double?> GetDoublesWhereAndOrdered(string tableName, string columnName, string whereClause)

@@ -1808,11 +1808,9 @@ namespace LANNOLOR.Mike1D.Amelia
                 return basinData;
             }
 
-            if (!IsDefined(msmNode.InvertLevel))
+            if (IsDefined(msmNode.InvertLevel))
                 // Adjust levels relative to invert level
             {
-                // Runs only when InvertLevel is not defined, yet it reads InvertLevel.Value, so
-                // reaching this line means the nullable value is read while it has no value.
                 basinData.AdjustX(msmNode.InvertLevel.Value);
             }
 

@@ -91,6 +91,9 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
             }
 
             // read options (SimulationOption, GenerateJobListOption, etc)
+            object flexibleLoadObject;
+            _flexibleLoad = connection.Options.TryGetValue("FlexibleLoad", out flexibleLoadObject) && flexibleLoadObject is bool && (bool) flexibleLoadObject;
+
             object generateJobListObject;
             var generateJobList = GenerateJobListOption.NotSet;
             if (connection.Options.TryGetValue("LTSJobList", out generateJobListObject))
@@ -613,7 +616,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                         if (summary.NodeSelectionNo != 0)
                         {
                             var nodeSelectionPath = new FilePath(summary.NodeSelectionName, filePath);
-                            mike1DData.HDParameters.ShowStatisticsNodeSelection = Util.ReadSelectionFile(nodeSelectionPath, "msm_Link",
+                            mike1DData.HDParameters.ShowStatisticsNodeSelection = Util.ReadSelectionFile(nodeSelectionPath, "msm_Node",
                                                                                                          new DiagnosticsValue("statistics node selection"),
                                                                                                          diagnostics);
                         }
@@ -1634,7 +1637,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
 
             mike1DData.HDParameters.MinimumReachLength = configurationItems.GetDouble("BRANCH_MIN_L", 10.0);
             dataFactoryNetwork.NodeSlotWidth = configurationItems.GetDouble("NODE_SLOT_WIDTH", 0.01);
-            dataFactoryNetwork.CoverStartCorrection = configurationItems.GetDouble("RESERVOIRHEIGHT", 25.0);
+            dataFactoryNetwork.CoverStartCorrection = configurationItems.GetDouble("RESERVOIRHEIGHT", 0.25);
             dataFactoryNetwork.CoverExpansionCoefficient = configurationItems.GetDouble("RESERVOIRWIDTHFACTOR", 1000.0);
             mike1DData.HDParameters.SolverSettings.MaximumWaterLevelAboveGroundInNodes = configurationItems.GetDouble("FLOODLIMIT", 10.0);
             mike1DData.HDParameters.SolverSettings.NonReturnValveReopenTimeInSeconds = configurationItems.GetDouble("NON_RETURN_VALVE_STARTUP_PERIOD", 60);
