@@ -93,6 +93,23 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
         }
 
         [Theory]
+        [InlineData(false, "hot.prf")]
+        [InlineData(true, "hot.res1d")]
+        public void FlexibleLoadRenamesAPrfHotstart(bool flexibleLoad, string fileName)
+        {
+            using (TestDatabase db = LtsModel())
+            {
+                db.Insert("msm_LTSInito", new { InitCondNo = 1 })
+                  .Insert("msm_LTSInit", new { HotStartFilename = "hot.prf", InitDate = new DateTime(2020, 1, 1), InitFrom = 0.0, InitTo = 1.0 });
+
+                LongTermStatisticsData lts = db.Open(null, new Dictionary<string, object> { { "FlexibleLoad", flexibleLoad } }).LongTermStatistics;
+
+                Assert.Equal(fileName, Assert.Single(lts.InitialConditions).HotStartFile.FileName);
+                Assert.Equal(flexibleLoad, db.Warnings.Contains("MU_WAR_HotstartFileTypeChangedToRes1d"));
+            }
+        }
+
+        [Theory]
         [InlineData(1, "Flow NodeSelection Sel N1,N2; Flow AllDiscretizationPointsAtNode N1; Flow AllDiscretizationPointsAtNode N2")]
         [InlineData(2, "Flow Link Sel L1")]
         public void ResultSelectionListsItsOwnTable(int elementTypeNo, string items)
