@@ -33,9 +33,9 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
             return db;
         }
 
-        private static readonly object Pump = new { MUID = "P", _FromNodeID = "N1", _ToNodeID = "N2", AccTime = 10.0, DecTime = 10.0, OffSet1 = 0.0, SpeedNo = 1, ControlTypeNo = 0, CapTypeNo = 3, DutyPoint = 0.1, StartLevel = 9.0, StopLevel = 8.2, RegNo = 0 };
+        internal static readonly object Pump = new { MUID = "P", _FromNodeID = "N1", _ToNodeID = "N2", AccTime = 10.0, DecTime = 10.0, OffSet1 = 0.0, SpeedNo = 1, ControlTypeNo = 0, CapTypeNo = 3, DutyPoint = 0.1, StartLevel = 9.0, StopLevel = 8.2, RegNo = 0 };
 
-        private static readonly object Orifice = new { MUID = "O", _FromNodeID = "N1", _ToNodeID = "N2", TypeNo = 3, InvertLevel = 7.8, Height = 0.5, Width = 1.0, DischargeCoeff = 0.6, ControlTypeNo = 1, MaxGateLevel = 9.0 };
+        internal static readonly object Orifice = new { MUID = "O", _FromNodeID = "N1", _ToNodeID = "N2", TypeNo = 3, InvertLevel = 7.8, Height = 0.5, Width = 1.0, DischargeCoeff = 0.6, ControlTypeNo = 1, MaxGateLevel = 9.0 };
 
         private static readonly object Inlet = new { _FromNodeID = "N1", _ToNodeID = "N2", BlockageNo = 0, SlopeNo = 0, Freeboard = 0.0, InvertLevel = 7.9, OriHeight = 0.1, OriWidth = 0.5, NoOfCurbInlets = 1, DQrelationID = "T1", CaptureID = "Cap" };
 
