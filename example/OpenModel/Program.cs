@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using LANNOLOR.Mike1D.AmeliaBridge;
+using LANNOLOR.Mike1D.ControlModule;
 using LANNOLOR.Mike1D.Generic;
 using LANNOLOR.Mike1D.Mike1DDataAccess;
 
@@ -79,7 +80,7 @@ namespace OpenModel
             }
             if (data.ControlData != null)
             {
-                Print("control state machines", data.ControlData.ControlStateMachines.Select(m => string.Join(", ", m.Actions.Select(a => a.Id))));
+                Print("control state machines", data.ControlData.ControlStateMachines.Select(m => string.Join(", ", m.Actions.Select(a => a is ActionSet set ? a.Id + " = " + set.ValueExpression.Expression : a.Id))));
                 Print("sensors", data.ControlData.Sensors.Select(s => s.Id));
             }
             if (data.LongTermStatistics != null)

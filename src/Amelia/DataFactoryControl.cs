@@ -396,23 +396,24 @@ namespace LANNOLOR.Mike1D.Amelia
                 case 3:
                     if (structure is IOrifice o)
                     {
+                        // Control types 5 and 6 are set here, for every rule on the gate, not
+                        // in the earlier switch, because their values come from the structure.
+                        switch (rtcRule.ControlTypeNo)
+                        {
+                            case 5:
+                                ((ActionSet)action).ValueExpression.Expression = o.MaxGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                                break;
+
+                            case 6:
+                                ((ActionSet)action).ValueExpression.Expression = o.MinGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                                break;
+                        }
+
                         // A gate with no polygon gets one broad rectangle, from x -10000 to 10000
                         // and y 0 to 10000, so the gate has a geometry to move. The start gate
-                        // level is taken as the maximum. Control types 5 and 6 are set here, not
-                        // in the earlier switch, because their values come from the structure.
+                        // level is taken as the maximum.
                         if (o.GatePolygons.Count == 0)
                         {
-                            switch (rtcRule.ControlTypeNo)
-                            {
-                                case 5:
-                                    ((ActionSet)action).ValueExpression.Expression = o.MaxGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
-                                    break;
-
-                                case 6:
-                                    ((ActionSet)action).ValueExpression.Expression = o.MinGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
-                                    break;
-                            }
-
                             var gatePol = new Polygon();
                             gatePol.AddPoint(new XYPair(-10000, 0));
                             gatePol.AddPoint(new XYPair(10000, 0));
@@ -427,22 +428,23 @@ namespace LANNOLOR.Mike1D.Amelia
                 case 4:
                     if (structure is IOrifice oW)
                     {
+                        // The mapping of control types 5 and 6 to minimum and maximum is the
+                        // reverse of the gate case; it is set for every rule, as there.
+                        switch (rtcRule.ControlTypeNo)
+                        {
+                            case 5:
+                                ((ActionSet)action).ValueExpression.Expression = oW.MinGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                                break;
+
+                            case 6:
+                                ((ActionSet)action).ValueExpression.Expression = oW.MaxGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                                break;
+                        }
+
                         // Same fallback as the gate case, but the rectangle lies below y = 0 and
-                        // the start level is the minimum. The mapping of control types 5 and 6 to
-                        // minimum and maximum is the reverse of the gate case.
+                        // the start level is the minimum.
                         if (oW.GatePolygons.Count == 0)
                         {
-                            switch (rtcRule.ControlTypeNo)
-                            {
-                                case 5:
-                                    ((ActionSet)action).ValueExpression.Expression = oW.MinGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
-                                    break;
-
-                                case 6:
-                                    ((ActionSet)action).ValueExpression.Expression = oW.MaxGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
-                                    break;
-                            }
-
                             var gatePol = new Polygon();
                             gatePol.AddPoint(new XYPair(-10000, 0));
                             gatePol.AddPoint(new XYPair(10000, 0));

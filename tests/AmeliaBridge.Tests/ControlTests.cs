@@ -127,6 +127,24 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
         }
 
         [Fact]
+        public void GivesEveryMaxOrMinRuleOnAGateItsLevel()
+        {
+            using (TestDatabase db = Model())
+            {
+                db.Insert("msm_Orifice", StructureTests.Orifice, new { MUID = "G", MinGateLevel = 8.0 })
+                  .Insert("msm_Orifice", StructureTests.Orifice, new { MUID = "OW", MinGateLevel = 8.0 });
+                Control(db, "G", 3, new { OrifriceGateID = "G" }, new { ControlTypeNo = 5, Condition = "G1" });
+                Control(db, "OW", 4, new { OrificeWeirID = "OW" }, new { ControlTypeNo = 6, Condition = "OW1" });
+                db.Insert("msm_RTCRule", new { MUID = "RG6", RTCMUID = "CG", SequenceNo = 2, ControlTypeNo = 6, Condition = "" })
+                  .Insert("msm_RTCRule", new { MUID = "ROW5", RTCMUID = "COW", SequenceNo = 2, ControlTypeNo = 5, Condition = "" });
+
+                Mike1DData data = db.Open();
+
+                Assert.Equal(new[] { "9", "8", "9", "8" }, data.ControlData.ControlStateMachines.SelectMany(m => m.States).Select(s => ((ActionSet)s.Action).ValueExpression.Expression));
+            }
+        }
+
+        [Fact]
         public void DescribesSensorsForEachLocationAndTypeAndReportsAmbiguousOnes()
         {
             using (TestDatabase db = Model())
