@@ -463,13 +463,13 @@ namespace LANNOLOR.Mike1D.Amelia
         }
 
         /// <summary>
-        /// Adds one referenced runtime stop condition to a group. A null Id means the slot is
-        /// unused and adds nothing. The same condition object can end up in several groups, because
+        /// Adds one referenced runtime stop condition to a group. A null or empty Id means the slot
+        /// is unused and adds nothing. The same condition object can end up in several groups, because
         /// it is found, not copied here.
         /// </summary>
         private static void AddRuntimeStopCondition(string id, List<LTSRuntimeStopCondition> ltsRuntimeStopConditions, LTSRuntimeStopConditionCollection ltsRuntimeStopConditionCollection)
         {
-            if (id == null)
+            if (string.IsNullOrEmpty(id))
                 return;
 
             // Runtime stop conditions are looked up by Id among the rows read from msm_LTSRunS.

@@ -131,8 +131,8 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
             using (TestDatabase db = LtsModel())
             {
                 db.Insert("msm_LTSRunS", new { MUID = "R1", ConditionNo = 3, LocationNo = 1, LocationID = "N1", StopTime = 1.0, StopValue = 0.5 })
-                  .Insert("msm_LTSRunM", new { MUID = "G1", Condition2 = "R1" })
-                  .Insert("msm_LTSRunM", new { MUID = "G2" });
+                  .Insert("msm_LTSRunM", new { MUID = "G1", Condition1 = "", Condition2 = "R1", Condition3 = "" })
+                  .Insert("msm_LTSRunM", new { MUID = "G2", Condition1 = "", Condition2 = "", Condition3 = "", Condition4 = "", Condition5 = "" });
 
                 Mike1DData data = db.Open();
 
