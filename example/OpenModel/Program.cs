@@ -69,6 +69,7 @@ namespace OpenModel
             if (data.RainfallRunoffData != null)
             {
                 Print("catchments", data.RainfallRunoffData.Catchments.Select(c => c.Type() + " " + c.Name));
+                Print("RR hotstart files", data.RainfallRunoffData.Parameters.HotstartInfos.Select(h => h.FilePath.FullFilePath));
             }
             if (data.ADComponentData != null)
             {

@@ -34,6 +34,19 @@ namespace LANNOLOR.Mike1D.Amelia
 		private List<ICatchment> _catchmentDischargeCatchments;
 
 		/// <summary>
+		/// Base path used to resolve relative file names, such as the hotstart file, into full paths.
+		/// </summary>
+		private IFilePath _baseFilePath;
+
+		/// <summary>
+		/// Sets the file path for resolving relative paths to absolute full paths
+		/// </summary>
+		public IFilePath FilePath
+		{
+			set { _baseFilePath = value; }
+		}
+
+		/// <summary>
 		/// Catchments used to create catchment discharge on network
 		/// </summary>
 		public List<ICatchment> CatchmentDischargeCatchments
@@ -70,6 +83,7 @@ namespace LANNOLOR.Mike1D.Amelia
 				parentDiagnostics.AddChild(_diagnostics);
 			
 			_rainfallRunoffData = new RainfallRunoffData();
+			_rainfallRunoffData.Connection.FilePath = _baseFilePath;
 
 			//setup hotstart
 			if(rrProject.RDIHotstartNo == 1 && rrProject.RDIHotstartNo.HasValue)

@@ -354,6 +354,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                 if (mike1DData.UseRR)
                 {
                     rainfallDataFactory = new DataFactoryRainfallRunoff();
+                    rainfallDataFactory.FilePath = filePath;
                     mike1DData.RainfallRunoffData = rainfallDataFactory.CreateRainfallRunoffData(rainfallProject, dataSource, diagnostics);
                 }
 

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using LANNOLOR.Mike1D.Generic;
 using LANNOLOR.Mike1D.HDParameterDataAccess;
 using LANNOLOR.Mike1D.Mike1DDataAccess;
 using LANNOLOR.Mike1D.RainfallRunoffModule;
@@ -41,7 +43,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
         [Fact]
         public void OpensAnRROnlyModelWithACatchmentOfEachPlainModel()
         {
-            using (var db = RRModel(new TestDatabase(), 1, new { RDIHotstartNo = 1, RDIHotstartFileName = "hot.res1d" }))
+            using (var db = RRModel(new TestDatabase(), 1, new { RDIHotstartNo = 1, RDIHotstartFileName = "hotstart/rdi.res1d" }))
             {
                 Catchment(db, "Foul", 0);
                 Catchment(db, "TA", 1, 0, new { Area = 0.5, Persons = 12.0, AddFlowNo = 1, AddFlow = 0.02 });
@@ -66,7 +68,9 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
                 Assert.All(catchments, c => Assert.Equal(new DateTime(2020, 1, 3), c.EndTime));
                 Assert.Equal(new[] { CatchmentLinearReservoir.ModelType.ModelC, CatchmentLinearReservoir.ModelType.ModelC2 },
                              catchments.OfType<CatchmentLinearReservoir>().Select(c => c.Model));
-                Assert.Equal(new DateTime(2020, 1, 1), Assert.Single(data.RainfallRunoffData.Parameters.HotstartInfos).Time);
+                HotstartInfo hotstart = Assert.Single(data.RainfallRunoffData.Parameters.HotstartInfos);
+                Assert.Equal(new DateTime(2020, 1, 1), hotstart.Time);
+                Assert.Equal(Path.Combine(db.Folder, "hotstart", "rdi.res1d"), hotstart.FilePath.FullFilePath);
             }
         }
 
