@@ -110,6 +110,8 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
                 Control(db, "G", 3, new { OrifriceGateID = "G" }, new { ControlTypeNo = 5 });
                 Control(db, "OW", 4, new { OrificeWeirID = "OW" }, new { ControlTypeNo = 5 });
                 Control(db, "V", 5, new { ValveID = "V" }, new { ControlTypeNo = 2, PID = "PID" });
+                db.Insert("msm_RTCRule", new { MUID = "RG6", RTCMUID = "CG", SequenceNo = 2, ControlTypeNo = 6, Condition = "" })
+                  .Insert("msm_RTCRule", new { MUID = "ROW6", RTCMUID = "COW", SequenceNo = 2, ControlTypeNo = 6, Condition = "" });
 
                 Mike1DData data = db.Open();
 
@@ -121,26 +123,10 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
                 Assert.Equal(0.6, ((Valve)Find("V")).ValveOpening);
                 IAction[] actions = data.ControlData.ControlStateMachines.Select(m => m.States[0].Action).ToArray();
                 Assert.Equal(new[] { "9.7", "9", "8" }, actions.Skip(1).Take(3).Select(a => ((ActionSet)a).ValueExpression.Expression));
+                // A second max or min rule on a gate gets its level too.
+                Assert.Equal(new[] { "8", "9" }, data.ControlData.ControlStateMachines.Skip(2).Take(2).Select(m => ((ActionSet)m.States[1].Action).ValueExpression.Expression));
                 Assert.Equal(0.5, ((ActionPID)actions[4]).ProportionalityFactor);
                 Assert.Equal(new[] { "9 10000", "8 -10000" }, new[] { "G", "OW" }.Select(id => (Orifice)Find(id)).Select(o => o.InitialGateLevel + " " + Assert.Single(o.GatePolygons).Points[2].Y));
-            }
-        }
-
-        [Fact]
-        public void GivesEveryMaxOrMinRuleOnAGateItsLevel()
-        {
-            using (TestDatabase db = Model())
-            {
-                db.Insert("msm_Orifice", StructureTests.Orifice, new { MUID = "G", MinGateLevel = 8.0 })
-                  .Insert("msm_Orifice", StructureTests.Orifice, new { MUID = "OW", MinGateLevel = 8.0 });
-                Control(db, "G", 3, new { OrifriceGateID = "G" }, new { ControlTypeNo = 5, Condition = "G1" });
-                Control(db, "OW", 4, new { OrificeWeirID = "OW" }, new { ControlTypeNo = 6, Condition = "OW1" });
-                db.Insert("msm_RTCRule", new { MUID = "RG6", RTCMUID = "CG", SequenceNo = 2, ControlTypeNo = 6, Condition = "" })
-                  .Insert("msm_RTCRule", new { MUID = "ROW5", RTCMUID = "COW", SequenceNo = 2, ControlTypeNo = 5, Condition = "" });
-
-                Mike1DData data = db.Open();
-
-                Assert.Equal(new[] { "9", "8", "9", "8" }, data.ControlData.ControlStateMachines.SelectMany(m => m.States).Select(s => ((ActionSet)s.Action).ValueExpression.Expression));
             }
         }
 
