@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace LANNOLOR.PFS
@@ -158,13 +159,10 @@ namespace LANNOLOR.PFS
 
         public PFSSection GetSection(string name, int index)
         {
-            int count = 0;
-            foreach (PFSSection section in Sections)
+            PFSSection section = FindNth(Sections, s => s.Name, name, index);
+            if (section != null)
             {
-                if (string.Equals(section.Name, name, StringComparison.OrdinalIgnoreCase) && ++count == index)
-                {
-                    return section;
-                }
+                return section;
             }
             throw new KeyNotFoundException(string.Format("Section '{0}' ({1}) not found in section '{2}'", name, index, Name));
         }
@@ -182,15 +180,13 @@ namespace LANNOLOR.PFS
         // Null when absent (for optional keywords read inside this assembly).
         internal PFSKeyword FindKeyword(string name, int index)
         {
-            int count = 0;
-            foreach (PFSKeyword keyword in Keywords)
-            {
-                if (string.Equals(keyword.Name, name, StringComparison.OrdinalIgnoreCase) && ++count == index)
-                {
-                    return keyword;
-                }
-            }
-            return null;
+            return FindNth(Keywords, k => k.Name, name, index);
+        }
+
+        // The index-th (1-based) item whose name matches; null when there are fewer.
+        private static T FindNth<T>(List<T> items, Func<T, string> nameOf, string name, int index)
+        {
+            return items.Where(item => string.Equals(nameOf(item), name, StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(index - 1);
         }
     }
 
