@@ -192,6 +192,12 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
 
                         break;
                     case (int) MUSimulationOption.HDwithRR:
+                        if (project == null || rainfallProject == null)
+                        {
+                            diagnostics.Errors.Add(new DiagnosticItemID("MU_ERR_NoProjectInDB"));
+                            return null;
+                        }
+
                         mike1DData.UseHD = true;
                         mike1DData.UseRR = true;
                         break;
@@ -1174,7 +1180,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
             {
                 // An AD hotstart is only accepted together with an HD hotstart. It reuses the same
                 // hotstart time, which defaults to the computation begin.
-                if (project.HDHotStartNo.Value != 1)
+                if (project.HDHotStartNo != 1)
                 {
                     diagnostics.Warning(new DiagnosticItemID("GE_ERR_Generic", "AD hotstart enabled, while HD hotstart was not. AD hotstart ignored"));
                     return;

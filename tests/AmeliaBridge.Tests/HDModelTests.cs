@@ -77,12 +77,18 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void OpenGivesNullWithoutTheProjectTheRunModeNeeds(bool withHDProject)
+        [InlineData(1, false, false)]
+        [InlineData(1, true, false)]
+        [InlineData(2, true, false)]
+        [InlineData(2, false, true)]
+        public void OpenGivesNullWithoutTheProjectTheRunModeNeeds(int runEngineMode, bool withHDProject, bool withRRProject)
         {
             using TestDatabase db = withHDProject ? OpenTests.HDModel() : new TestDatabase();
-            db.Insert("m_Configuration", new { MUID = "RunEngineMode", ValueInt = 1 });
+            if (withRRProject)
+            {
+                db.Insert("msm_RRProject", new { MUID = "Rain", ActiveProject = 1 });
+            }
+            db.Insert("m_Configuration", new { MUID = "RunEngineMode", ValueInt = runEngineMode });
 
             Assert.Null(db.Open());
             Assert.Equal(new[] { "MU_ERR_NoProjectInDB" }, db.Errors);

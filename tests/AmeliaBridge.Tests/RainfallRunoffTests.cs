@@ -180,15 +180,5 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
                 Assert.Equal(new DateTime(2020, 1, 3), Single<CatchmentKinematicWave>(data).EndTime);
             }
         }
-
-        [Fact]
-        public void RefusesAnRRRunWithoutAnRRProject()
-        {
-            using (var db = OpenTests.HDModel().Insert("m_Configuration", new { MUID = "RunEngineMode", ValueInt = 1 }))
-            {
-                Assert.Null(db.Open());
-                Assert.Equal(new[] { "MU_ERR_NoProjectInDB" }, db.Errors);
-            }
-        }
     }
 }

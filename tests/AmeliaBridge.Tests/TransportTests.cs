@@ -201,7 +201,8 @@ EndSect  // ECO_LAB_SETUP
         [Theory]
         [InlineData(1, "ad.res1d")]
         [InlineData(0, null)]
-        public void ADHotstartOnlyWithHDHotstart(int hdHotStartNo, string adHotstartFile)
+        [InlineData(null, null)]
+        public void ADHotstartOnlyWithHDHotstart(int? hdHotStartNo, string adHotstartFile)
         {
             DateTime time = new DateTime(2020, 1, 1, 6, 0, 0);
             using (TestDatabase db = Transport(new { ADComputationNo = 1, HDHotStartNo = hdHotStartNo, HDHotStartFileName = "hd.res1d", HDHotStartDateTime = time, ADHotStartNo = 1, ADHotStartFileName = "ad.res1d" }))
