@@ -299,7 +299,7 @@ namespace LANNOLOR.Mike1D.Amelia
                             component.ConversionFactor = elComponent.ConversionFactor.Value;
 
                             KeyValuePair<int, EcoLabModel> elModelPair;
-                            if (!elIdDictionary.TryGetValue(elComponent.ECOLABTemplateID, out elModelPair))
+                            if (elComponent.ECOLABTemplateID == null || !elIdDictionary.TryGetValue(elComponent.ECOLABTemplateID, out elModelPair))
                             {
                                 _diagnostics.Error("GE_ERR_Generic", string.Format("ECO Lab component Id '{0}' as defined template id '{1}', which cannot be found",
                                                                                    elComponent.MUID, elComponent.ECOLABTemplateID));

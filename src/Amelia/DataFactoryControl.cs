@@ -401,11 +401,11 @@ namespace LANNOLOR.Mike1D.Amelia
                         switch (rtcRule.ControlTypeNo)
                         {
                             case 5:
-                                ((ActionSet)action).ValueExpression.Expression = o.MaxGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                                ((ActionSet)action).ValueExpression.Expression = o.MaxGateLevel.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 break;
 
                             case 6:
-                                ((ActionSet)action).ValueExpression.Expression = o.MinGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                                ((ActionSet)action).ValueExpression.Expression = o.MinGateLevel.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 break;
                         }
 
@@ -433,11 +433,11 @@ namespace LANNOLOR.Mike1D.Amelia
                         switch (rtcRule.ControlTypeNo)
                         {
                             case 5:
-                                ((ActionSet)action).ValueExpression.Expression = oW.MinGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                                ((ActionSet)action).ValueExpression.Expression = oW.MinGateLevel.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 break;
 
                             case 6:
-                                ((ActionSet)action).ValueExpression.Expression = oW.MaxGateLevel.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                                ((ActionSet)action).ValueExpression.Expression = oW.MaxGateLevel.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 break;
                         }
 

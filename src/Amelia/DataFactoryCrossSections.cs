@@ -165,12 +165,13 @@ namespace LANNOLOR.Mike1D.Amelia
                                         {
                                             FlowResistance flowResistance = new FlowResistance { Formulation = ResistanceFormulation.ManningN };
 
-                                            // Equal bottom and top values, both set or both
-                                            // missing, mean one Manning value for the whole depth;
-                                            // otherwise it is interpolated vertically with the
-                                            // exponent.
+                                            // Equal bottom and top values mean one Manning value
+                                            // for the whole depth (both missing is reported and the
+                                            // section left out); otherwise it is interpolated
+                                            // vertically with the exponent.
                                             if (topoD.ManningBottom == topoD.ManningTop && topoD.ManningBottom.HasValue == topoD.ManningTop.HasValue)
                                             {
+                                                if (!checker.Check(topoD.ManningBottom, "ManningBottom")) continue;
                                                 flowResistance.ResistanceDistribution = ResistanceDistribution.TypicalRiverPreprocessed;
                                                 flowResistance.ResistanceValue = topoD.ManningBottom.Value;
                                             }

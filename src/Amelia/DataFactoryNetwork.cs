@@ -918,8 +918,8 @@ namespace LANNOLOR.Mike1D.Amelia
                             if (!IsDefined(msmWeir.Coeff))
                             {
                                 _diagnostics.Error(new DiagnosticItemID("MU_ERR_WeirWithoutCoeff"));
-                                // The reach has already been added, so skipping here leaves the
-                                // reach in the network without a weir.
+                                // The reach has already been added, so it is taken out again.
+                                network.Reaches.Remove(reach);
                                 continue;
                             }
 
@@ -944,6 +944,7 @@ namespace LANNOLOR.Mike1D.Amelia
                         if (outlet)
                         {
                             _diagnostics.Error(new DiagnosticItemID("MU_ERR_InternalQHWeir", msmWeir.MUID, startNode.Id, endNode.Id));
+                            network.Reaches.Remove(reach);
                             continue;
                         }
 
@@ -1042,7 +1043,7 @@ namespace LANNOLOR.Mike1D.Amelia
             INode upStreamNode;
             _engineNodeIdDictionary.TryGetValue(msmPump._FromNodeID, out upStreamNode);
             Outlet outlet = CreateOutletForExternalStructure(network, "Pump Outlet:" + msmPump.MUID, upStreamNode as SewerNode);
-            msmPump._ToNodeID = outlet.Id;
+            msmPump._ToNodeID = outlet?.Id ?? string.Empty;
         }
 
         private void CreateAdditionalNodeForExternalStructure(Network network, msm_Weir msmWeir)
@@ -1051,7 +1052,7 @@ namespace LANNOLOR.Mike1D.Amelia
             _engineNodeIdDictionary.TryGetValue(msmWeir._FromNodeID, out upStreamNode);
 
             var outlet = CreateOutletForExternalStructure(network, "Weir Outlet:" + msmWeir.MUID, upStreamNode as SewerNode);
-            msmWeir._ToNodeID = outlet.Id;
+            msmWeir._ToNodeID = outlet?.Id ?? string.Empty;
         }
 
         private void CreateAdditionalNodeForExternalStructure(Network network, msm_Orifice msmOrifice)
@@ -1060,7 +1061,7 @@ namespace LANNOLOR.Mike1D.Amelia
             _engineNodeIdDictionary.TryGetValue(msmOrifice._FromNodeID, out upStreamNode);
 
             var outlet = CreateOutletForExternalStructure(network, "Orifice Outlet:" + msmOrifice.MUID, upStreamNode as SewerNode);
-            msmOrifice._ToNodeID = outlet.Id;
+            msmOrifice._ToNodeID = outlet?.Id ?? string.Empty;
         }
 
         private void EngineNodeIdDictionaryAdd(string nodeId, INode node)
@@ -1076,8 +1077,13 @@ namespace LANNOLOR.Mike1D.Amelia
         private Outlet CreateOutletForExternalStructure(Network network, string downstreamNodeId, SewerNode upstreamNode)
         {
             // The outlet is placed 1 unit east of the upstream node so the structure reach does
-            // not have zero length. upstreamNode must be a SewerNode that CreateNodes has already
-            // built, or the property reads fail.
+            // not have zero length. Without a SewerNode that CreateNodes has already built, no
+            // outlet is made, and the structure reports its missing nodes.
+            if (upstreamNode == null)
+            {
+                return null;
+            }
+
             Outlet outlet = new Outlet
             {
                 Id = downstreamNodeId,

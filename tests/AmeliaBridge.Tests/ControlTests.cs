@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using LANNOLOR.Mike1D.ControlModule;
 using LANNOLOR.Mike1D.Generic;
@@ -101,8 +102,8 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
             {
                 db.Insert("ms_TabD", new { TabID = "T1", Sqn = 1, Value1 = 100.0, Value2 = 1.0 })
                   .Insert("msm_Pump", StructureTests.Pump).Insert("msm_Weir", Weir, new { ControlTypeNo = 1, MinCrestLevel = 9.5, MaxCrestLevel = 10.0 })
-                  .Insert("msm_Orifice", StructureTests.Orifice, new { MUID = "G", MinGateLevel = 8.0 })
-                  .Insert("msm_Orifice", StructureTests.Orifice, new { MUID = "OW", MinGateLevel = 8.0 })
+                  .Insert("msm_Orifice", StructureTests.Orifice, new { MUID = "G", MinGateLevel = 8.5 })
+                  .Insert("msm_Orifice", StructureTests.Orifice, new { MUID = "OW", MinGateLevel = 8.5 })
                   .Insert("msm_Valve", new { MUID = "V", _FromNodeID = "N1", _ToNodeID = "N2", InvertLevel = 7.8, ControlTypeNo = 1, Diameter = 0.3, Opening = 50.0, FlapNo = 0, RatingCurveID = "T1", MinValveOpening = 0.6, MaxValveOpening = 0.9 })
                   .Insert("msm_RTCPID", new { MUID = "PID", PFactor = 50.0 });
                 Control(db, "P", 1, new { PumpID = "P" }, new { ControlTypeNo = 2, PID = "None" });
@@ -113,7 +114,18 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
                 db.Insert("msm_RTCRule", new { MUID = "RG6", RTCMUID = "CG", SequenceNo = 2, ControlTypeNo = 6, Condition = "" })
                   .Insert("msm_RTCRule", new { MUID = "ROW6", RTCMUID = "COW", SequenceNo = 2, ControlTypeNo = 6, Condition = "" });
 
-                Mike1DData data = db.Open();
+                // Gate levels are written into expressions with a decimal point in any culture.
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Mike1DData data;
+                try
+                {
+                    data = db.Open();
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
 
                 Assert.Equal(new[] { "{0} of {1} PID control ID not found.", "CT_ERR_PIDControlAttachedToNonVarSpeedPump" }, db.Errors);
                 IStructure Find(string id) => data.Network.StructureCollection.Structures.Single(s => s.ID == id);
@@ -122,11 +134,11 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
                 Assert.Equal(9.5, ((OverFlowFormula)Find("W")).CrestLevel);
                 Assert.Equal(0.6, ((Valve)Find("V")).ValveOpening);
                 IAction[] actions = data.ControlData.ControlStateMachines.Select(m => m.States[0].Action).ToArray();
-                Assert.Equal(new[] { "9.7", "9", "8" }, actions.Skip(1).Take(3).Select(a => ((ActionSet)a).ValueExpression.Expression));
+                Assert.Equal(new[] { "9.7", "9", "8.5" }, actions.Skip(1).Take(3).Select(a => ((ActionSet)a).ValueExpression.Expression));
                 // A second max or min rule on a gate gets its level too.
-                Assert.Equal(new[] { "8", "9" }, data.ControlData.ControlStateMachines.Skip(2).Take(2).Select(m => ((ActionSet)m.States[1].Action).ValueExpression.Expression));
+                Assert.Equal(new[] { "8.5", "9" }, data.ControlData.ControlStateMachines.Skip(2).Take(2).Select(m => ((ActionSet)m.States[1].Action).ValueExpression.Expression));
                 Assert.Equal(0.5, ((ActionPID)actions[4]).ProportionalityFactor);
-                Assert.Equal(new[] { "9 10000", "8 -10000" }, new[] { "G", "OW" }.Select(id => (Orifice)Find(id)).Select(o => o.InitialGateLevel + " " + Assert.Single(o.GatePolygons).Points[2].Y));
+                Assert.Equal(new[] { "9 10000", "8.5 -10000" }, new[] { "G", "OW" }.Select(id => (Orifice)Find(id)).Select(o => o.InitialGateLevel + " " + Assert.Single(o.GatePolygons).Points[2].Y));
             }
         }
 

@@ -196,6 +196,22 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
             }
         }
 
+        [Fact]
+        public void TopographyRowWithoutManningValuesIsReportedAndTheOtherRowsKept()
+        {
+            using (TestDatabase db = Crs(Model(new { TypeNo = 6, TopographyID = "T1", MaxDx = 10.0 }), "XZ", 4, 0, 2, 2, 0, 4, 2))
+            {
+                db.Insert("ms_TopoD", new { TopoId = "T1", CrsID = "XZ", Chainage = 0.0, BottomLevel = 7.0, VarManNo = 1 })
+                  .Insert("ms_TopoD", new { TopoId = "T1", CrsID = "XZ", Chainage = 100.0, BottomLevel = 7.0, VarManNo = 1, ManningBottom = 0.03, ManningTop = 0.03 });
+
+                Mike1DData data = db.Open();
+
+                Assert.Equal(new[] { "MU_ERR_MUDMValueNotDefined", "MU_WAR_NoXSAtStart" }, db.Errors.Concat(db.Warnings));
+                Assert.Equal(new[] { 100.0, 0.0 }, data.CrossSections.Where(x => x.Location.ID == "L2").Select(x => x.Location.Chainage));
+                Assert.Equal(0.03, data.CrossSections.First(x => x.Location.ID == "L2").BaseCrossSection.FlowResistance.ResistanceValue);
+            }
+        }
+
         [Theory]
         [InlineData(1, 0, 50.000025)]
         [InlineData(3, 0, 60.00003)]

@@ -83,6 +83,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
                 IStructure weir = data.Network.StructureCollection.Structures.SingleOrDefault();
                 Assert.Equal(type, weir?.Type);
                 Assert.Equal(error == null ? new string[0] : new[] { error }, db.Errors);
+                Assert.Equal(type == null ? 1 : 2, data.Network.Reaches.Count);
                 if (weir is OverFlowFormula formula)
                 {
                     Assert.Equal(toNode == null, formula.Outlet);
@@ -189,6 +190,23 @@ namespace LANNOLOR.Mike1D.AmeliaBridge.Tests
                 OpenSourceBoundary boundary = Assert.Single(data.BoundaryData.OpenSourceBoundaries);
                 Assert.Equal(kind + ":X", Assert.Single(boundary.PointLocations).ID);
                 Assert.Equal(3.0, Assert.Single(boundary.Items).Value);
+            }
+        }
+
+        [Fact]
+        public void ExternalStructuresWithAnUnknownUpstreamNodeAreReportedWithoutAnOutlet()
+        {
+            using (TestDatabase db = Model())
+            {
+                var external = new { MUID = "X", _FromNodeID = "NX", _ToNodeID = (string)null, TypeNo = 1, Diameter = 0.4, CrestLevel = 9.0, CrestWidth = 2.0, Coeff = 1.5, FlapNo = 0 };
+                db.Insert("msm_Weir", external).Insert("msm_Pump", Pump, external).Insert("msm_Orifice", Orifice, external);
+
+                Mike1DData data = db.Open();
+
+                Assert.Equal(new[] { "MU_ERR_NoUpstreamNodeIDForWeir", "MU_ERR_NoDownstreamNodeIDForWeir", "MU_ERR_PumpNoUpstreamNodeID", "MU_ERR_PumpNoDownstreamNodeID",
+                                     "MU_ERR_OrificeNoUpstreamNodeID", "MU_ERR_OrificeNoDownstreamNodeID" }, db.Errors);
+                Assert.Equal(new[] { "N1", "N2" }, data.Network.Nodes.Select(n => n.Id));
+                Assert.Empty(data.Network.StructureCollection.Structures);
             }
         }
 

@@ -198,6 +198,23 @@ EndSect  // ECO_LAB_SETUP
             }
         }
 
+        [Fact]
+        public void ComponentWithoutTemplateIsReportedAndTheOthersKept()
+        {
+            using (TestDatabase db = WaterQuality("wq.pfs"))
+            {
+                db.Insert("msm_ECOLABComponent", new { MUID = "S2", ADComponentID = "BOD", ID = 2, ConversionFactor = 1.0 })
+                  .Insert("msm_ECOLABCoeff", new { MUID = "C1", CoeffID = "k", ECOLABTemplateID = "WQ", ID = 1, Value = 0.3 })
+                  .WriteFile("wq.pfs", Template);
+
+                Mike1DData data = db.Open();
+
+                DiagnosticItemID error = Assert.IsType<DiagnosticItemID>(Assert.Single(Errors(db.Diagnostics)));
+                Assert.Contains("'S2'", (string)error.Arguments[0]);
+                Assert.Equal(1, Assert.Single(Assert.Single(data.EcoLabData.Models).Components).EcoLabId);
+            }
+        }
+
         [Theory]
         [InlineData(1, "ad.res1d")]
         [InlineData(0, null)]
