@@ -527,7 +527,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                     mike1DData.LongTermStatistics.GenerateLTSJobList = generateMjlLts;
                     mike1DData.LongTermStatistics.MinimumTimeBetweenRain = _ltsMinimumTimeBetweenRain;
                     mike1DData.LongTermStatistics.EpsilonRain = _ltsEpsilonRain;
-                    mike1DData.LongTermStatistics.IncludeDtMinMaxInJoblistFile = _ltsIncludeDtManMaxInJoblistFile;
+                    mike1DData.LongTermStatistics.IncludeDtMinMaxInJoblistFile = _ltsIncludeDtMinMaxInJoblistFile;
 
                     if (mike1DData.LongTermStatistics.GenerateLTSJobList)
                     {
@@ -823,7 +823,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                             foreach (var applicableType in applicableTypes)
                             {
                                 var quantity = PredefinedQuantityData.Table[applicableType.Key];
-                                var isSreamGridPoint = false;
+                                var isStreamGridPoint = false;
                                 var isReachGridPoint = false;
                                 var isCatchment = false;
                                 var isNode = false;
@@ -836,7 +836,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                                     switch (type)
                                     {
                                         case 0:
-                                            isSreamGridPoint = true;
+                                            isStreamGridPoint = true;
                                             break;
                                         case 1:
                                             isReachGridPoint = true;
@@ -850,7 +850,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                                     }
                                 }
 
-                                var filter = new Res1DSpatialFilterAll(isReachGridPoint, isCatchment, isNode, isSreamGridPoint);
+                                var filter = new Res1DSpatialFilterAll(isReachGridPoint, isCatchment, isNode, isStreamGridPoint);
                                 hdDefaultResults.SetFilter(quantity, filter);
                             }
                         }
@@ -915,7 +915,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
         /// Get selection list data
         /// </summary>
         /// <param name="dataSource"></param>
-        /// <returns>SelectionID, {ItemMUID, TableName}.</returns>
+        /// <returns>SelectionID, {TableName, ItemMUIDs}.</returns>
         private Dictionary<string, Dictionary<string, List<string>>> GetSelectionLists(BaseDataSource dataSource)
         {
             var selectionList = new Dictionary<string, Dictionary<string, List<string>>>();
@@ -1039,15 +1039,15 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
             bool containsCatchmentNAM = false;
             bool containsCatchmentKinematicWave = false;
 
-            foreach (var catchmentSourceBoundary in mike1DData.RainfallRunoffData.Catchments)
+            foreach (var catchment in mike1DData.RainfallRunoffData.Catchments)
             {
-                if (catchmentSourceBoundary is CatchmentNam)
+                if (catchment is CatchmentNam)
                 {
                     containsCatchmentNAM = true;
                     break;
                 }
 
-                if (catchmentSourceBoundary is CatchmentKinematicWave)
+                if (catchment is CatchmentKinematicWave)
                 {
                     containsCatchmentKinematicWave = true;
                 }
@@ -1223,8 +1223,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
 
                 // A point source boundary left with no node locations is dropped completely, with
                 // a warning, after the outer loop finishes.
-                if (pointSourceBoundary.NodeLocations.Count == 0 &&
-                    pointSourceBoundary.NodeLocations.Count == 0)
+                if (pointSourceBoundary.NodeLocations.Count == 0)
                 {
                     boundariesToDelete.Add(pointSourceBoundary);
                 }
@@ -1245,7 +1244,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
         private bool _implicitValves = true;
         private double _ltsEpsilonRain;
         private TimeSpan _ltsMinimumTimeBetweenRain;
-        private bool _ltsIncludeDtManMaxInJoblistFile;
+        private bool _ltsIncludeDtMinMaxInJoblistFile;
         private bool _flexibleLoad;
         private bool _runoffBExtraOutput;
 
@@ -1270,7 +1269,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
                     CatchmentDischarge catchmentDischarge = catchment as CatchmentDischarge;
                     if (catchmentDischarge != null)
                     {
-                        bool addCatchement = false;
+                        bool addCatchment = false;
                         ICatchmentSourceBoundary bnd = csbs.Find(c => c.CatchmentIds.IndexOf(catchment.Name) >= 0 && (
                                                                   c.CatchmentSourceBoundaryType.Equals(CatchmentSourceBoundaryTypes.GroundWaterRecharge)
                                                                   || c.CatchmentSourceBoundaryType.Equals(CatchmentSourceBoundaryTypes.InterFlowToGround)
@@ -1278,28 +1277,28 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
 
                         if (bnd != null)
                         {
-                            addCatchement = true;
+                            addCatchment = true;
                         }
                         else
                         {
                             IGlobalSourceBoundary gsb = mike1DData.BoundaryData.GetGlobalSource(GlobalSourceBoundaryTypes.GroundWaterRecharge);
                             if (gsb != null)
                             {
-                                addCatchement = true;
+                                addCatchment = true;
                             }
                             gsb = mike1DData.BoundaryData.GetGlobalSource(GlobalSourceBoundaryTypes.InterFlowToGround);
                             if (gsb != null)
                             {
-                                addCatchement = true;
+                                addCatchment = true;
                             }
                             gsb = mike1DData.BoundaryData.GetGlobalSource(GlobalSourceBoundaryTypes.InterFlowToSurface);
                             if (gsb != null)
                             {
-                                addCatchement = true;
+                                addCatchment = true;
                             }
                         }
 
-                        if (addCatchement)
+                        if (addCatchment)
                         {
                             mike1DData.RainfallRunoffData.Catchments.Add(catchmentDischarge);
                         }
@@ -1501,7 +1500,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
         }
 
         /// <summary>
-        /// Find a msm_HDProject from an IEmumerable based on the simID input.
+        /// Find a msm_HDProject from an IEnumerable based on the simID input.
         /// If simID is null or empty, use the active HD Project.
         /// If no project matches, the first project is returned; null if there are no projects.
         /// </summary>
@@ -1570,7 +1569,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
         }
 
         /// <summary>
-        /// Find a msm_RRProject from an IEmumerable based on the simID input.
+        /// Find a msm_RRProject from an IEnumerable based on the simID input.
         /// If simID is null or empty, use the active RR Project.
         /// If no project matches, the first project is returned; null if there are no projects.
         /// </summary>
@@ -1669,7 +1668,7 @@ namespace LANNOLOR.Mike1D.AmeliaBridge
             _ltsEpsilonRain = configurationItems.GetDouble("VRAINZERO", 0.00000001);
             // The configuration value is in hours; the default is 1 h.
             _ltsMinimumTimeBetweenRain = TimeSpan.FromHours(configurationItems.GetDouble("MINHOURSBETWEENRAINS", 1));
-            _ltsIncludeDtManMaxInJoblistFile = configurationItems.GetInteger("INCLUDE_DTMINMAX_IN_JOBLIST", 0) == 1;
+            _ltsIncludeDtMinMaxInJoblistFile = configurationItems.GetInteger("INCLUDE_DTMINMAX_IN_JOBLIST", 0) == 1;
 
             // extra output
             bool printExtraInfo = configurationItems.GetInteger("PRINT_EXTRA_INFO", 0) == 1;
