@@ -506,11 +506,11 @@ namespace LANNOLOR.Mike1D.Amelia
 
                 checker.Check(msmValve.InvertLevel, "InvertLevel");
 
-                CoordinateList coordinateLists = CoordinateList.SetSortByM(CoordinateList.Create(CoordinateType.XYZM));
-                coordinateLists.Add(Coordinate.CreateXYZM(startNode.XCoordinate, startNode.YCoordinate, msmValve.InvertLevel.Value, 0.0));
-                coordinateLists.Add(Coordinate.CreateXYZM(endNode.XCoordinate, endNode.YCoordinate, msmValve.InvertLevel.Value, length));
+                CoordinateList coordinateList = CoordinateList.SetSortByM(CoordinateList.Create(CoordinateType.XYZM));
+                coordinateList.Add(Coordinate.CreateXYZM(startNode.XCoordinate, startNode.YCoordinate, msmValve.InvertLevel.Value, 0.0));
+                coordinateList.Add(Coordinate.CreateXYZM(endNode.XCoordinate, endNode.YCoordinate, msmValve.InvertLevel.Value, length));
 
-                reach.LocationSpan.Coordinates = coordinateLists;
+                reach.LocationSpan.Coordinates = coordinateList;
 
                 network.Reaches.Add(reach);
 
@@ -710,7 +710,7 @@ namespace LANNOLOR.Mike1D.Amelia
             XYTable hqTable = null;
             // Capacity types 1 and 2 need a non-empty QMax curve. Type 3 needs a DutyPoint. Any
             // other type throws in the switch below.
-            if ((msmPump.CapTypeNo == 1 || msmPump.CapTypeNo == 2))
+            if (msmPump.CapTypeNo == 1 || msmPump.CapTypeNo == 2)
             {
                 if (!IsDefined(msmPump.QMaxSetID))
                 {
@@ -821,9 +821,9 @@ namespace LANNOLOR.Mike1D.Amelia
                 checker.Description = "Weir '" + msmWeir.MUID + "'";
                 // A defined _ToNodeID means a downstream node exists. That matters for the QH
                 // check further on, because the variable is computed before the outlet is added.
-                bool outlet = IsDefined(msmWeir._ToNodeID);
+                bool hasDownstreamNode = IsDefined(msmWeir._ToNodeID);
 
-                if (!outlet)
+                if (!hasDownstreamNode)
                 {
                     CreateAdditionalNodeForExternalStructure(network, msmWeir);
                 }
@@ -881,7 +881,7 @@ namespace LANNOLOR.Mike1D.Amelia
                         var overflowFormula = new OverFlowFormula();
                         // An empty end node was already replaced by a synthetic outlet id, so the
                         // flag comes from the row.
-                        overflowFormula.Outlet = !outlet;
+                        overflowFormula.Outlet = !hasDownstreamNode;
                         overflowFormula.Delhs = 0.0;
                         overflowFormula.CrestType = OverFlowFormulaCrestTypes.BroadCrested;
                         overflowFormula.TransitionCoefficient = 0;
@@ -941,7 +941,7 @@ namespace LANNOLOR.Mike1D.Amelia
 
                         // A QH weir is accepted only when it had no downstream node and was
                         // therefore given a synthetic outlet.
-                        if (outlet)
+                        if (hasDownstreamNode)
                         {
                             _diagnostics.Error(new DiagnosticItemID("MU_ERR_InternalQHWeir", msmWeir.MUID, startNode.Id, endNode.Id));
                             network.Reaches.Remove(reach);
@@ -1013,13 +1013,13 @@ namespace LANNOLOR.Mike1D.Amelia
 
                 if (msmWeir.ControlTypeNo != 0 || msmWeir.ControlTypeNo == null)  //If control type is no control, there is no need to read the rule information.
                 {
-                    var weir1 = weir as IOverFlowFormula;
-                    if (weir1 != null)
+                    var overflowWeir = weir as IOverFlowFormula;
+                    if (overflowWeir != null)
                     {
-                        weir1.MaxCrestLevel = msmWeir.MaxCrestLevel.GetValueOrDefault();
-                        weir1.MinCrestLevel = msmWeir.MinCrestLevel.GetValueOrDefault();
-                        weir1.MaxCrestLevelIncreaseSpeed = msmWeir.MaxCrestLevelIncreaseSpeed.GetValueOrDefault();
-                        weir1.MaxCrestLevelDecreaseSpeed = msmWeir.MaxCrestLevelDecreaseSpeed.GetValueOrDefault();
+                        overflowWeir.MaxCrestLevel = msmWeir.MaxCrestLevel.GetValueOrDefault();
+                        overflowWeir.MinCrestLevel = msmWeir.MinCrestLevel.GetValueOrDefault();
+                        overflowWeir.MaxCrestLevelIncreaseSpeed = msmWeir.MaxCrestLevelIncreaseSpeed.GetValueOrDefault();
+                        overflowWeir.MaxCrestLevelDecreaseSpeed = msmWeir.MaxCrestLevelDecreaseSpeed.GetValueOrDefault();
                     }
                 }
 
@@ -1150,13 +1150,13 @@ namespace LANNOLOR.Mike1D.Amelia
             return coordinateList;
         }
 
-        internal static muDMLinkCrossSectionType GetLinkType(int TypeNo)
+        internal static muDMLinkCrossSectionType GetLinkType(int typeNo)
         {
-            if (!IsDefined(TypeNo))
+            if (!IsDefined(typeNo))
             {
                 throw new Mike1DException("Link Cross section type undefined");
             }
-            switch (TypeNo)
+            switch (typeNo)
             {
                 case 1:
                     return muDMLinkCrossSectionType.Circular;
@@ -1171,14 +1171,13 @@ namespace LANNOLOR.Mike1D.Amelia
                 case 6:
                     return muDMLinkCrossSectionType.CRSIrregular;
                 default:
-                    throw new Exception("Link CrossSection TypeNo " + TypeNo + " Not known");
+                    throw new Exception("Link CrossSection TypeNo " + typeNo + " Not known");
             }
         }
 
         private double CalculateLength(double x1, double y1, double x2, double y2)
         {
-            var a = (x1 - x2) * (x1 - x2) + (y1 - y2) * (y1 - y2);
-            return Math.Sqrt(a);
+            return Math.Sqrt((x1 - x2) * (x1 - x2) + (y1 - y2) * (y1 - y2));
         }
 
         private void CreateLinks(Network network, HDParameterData hdParameterData, Checker checker)
@@ -1223,14 +1222,13 @@ namespace LANNOLOR.Mike1D.Amelia
                     Description = msmLink.Description,
                     NonReturnReach = msmLink.NonReturnNo != 0,
                 };
-                IReach reach1 = reach;
 
                 // TypeNo.Value throws if TypeNo is null, and GetLinkType throws on an unknown
                 // type.
                 if (GetLinkType(msmLink.TypeNo.Value) == muDMLinkCrossSectionType.CRSIrregular)
                 {
                     checker.Check(msmLink.MaxDx, "Max Dx");
-                    reach1.MaximumDx = msmLink.MaxDx.Value;
+                    reach.MaximumDx = msmLink.MaxDx.Value;
                 }
 
                 if (msmLink.SlotNo == 1 && msmLink.SlotNo != null)
@@ -1239,40 +1237,38 @@ namespace LANNOLOR.Mike1D.Amelia
                 }
 
                 INode startNode = null;
-                var readingOk = false;
+                var nodeMissing = false;
 
-                if (string.IsNullOrEmpty(reach1.StartConnection.NodeId) || !_engineNodeIdDictionary.TryGetValue(reach1.StartConnection.NodeId, out startNode))
+                if (string.IsNullOrEmpty(reach.StartConnection.NodeId) || !_engineNodeIdDictionary.TryGetValue(reach.StartConnection.NodeId, out startNode))
                 {
-                    var itemId = new DiagnosticItemID("MU_ERROR_StartNodeNotFound", reach1.LocationSpan.ID,
-                                                      reach1.StartConnection.NodeId);
+                    var itemId = new DiagnosticItemID("MU_ERROR_StartNodeNotFound", reach.LocationSpan.ID,
+                                                      reach.StartConnection.NodeId);
 
-                    if(reach1.LocationSpan.Coordinates.Count > 0)
+                    if(reach.LocationSpan.Coordinates.Count > 0)
                     {
-                        itemId.SetLocation(reach1.LocationSpan.ID, reach1.LocationSpan.StartChainage );
+                        itemId.SetLocation(reach.LocationSpan.ID, reach.LocationSpan.StartChainage );
                     }
 
                     _diagnostics.Error(itemId);
-                    // Despite its name, readingOk is true when a node is missing, and that skips
-                    // the link.
-                    readingOk = true;
+                    nodeMissing = true;
                 }
 
                 INode endNode = null;
 
-                if (string.IsNullOrEmpty(reach1.EndConnection.NodeId) || !_engineNodeIdDictionary.TryGetValue(reach1.EndConnection.NodeId, out endNode))
+                if (string.IsNullOrEmpty(reach.EndConnection.NodeId) || !_engineNodeIdDictionary.TryGetValue(reach.EndConnection.NodeId, out endNode))
                 {
-                    var itemId = new DiagnosticItemID("MU_ERROR_EndNodeNotFound", reach1.LocationSpan.ID, reach1.EndConnection.NodeId);
+                    var itemId = new DiagnosticItemID("MU_ERROR_EndNodeNotFound", reach.LocationSpan.ID, reach.EndConnection.NodeId);
 
-                    if (reach1.LocationSpan.Coordinates.Count > 0)
+                    if (reach.LocationSpan.Coordinates.Count > 0)
                     {
-                        itemId.SetLocation(reach1.LocationSpan.ID, reach1.LocationSpan.EndChainage);
+                        itemId.SetLocation(reach.LocationSpan.ID, reach.LocationSpan.EndChainage);
                     }
 
                     _diagnostics.Error(itemId);
-                    readingOk = true;
+                    nodeMissing = true;
                 }
 
-                if (readingOk)
+                if (nodeMissing)
                 {
                     continue;
                 }
@@ -1293,7 +1289,7 @@ namespace LANNOLOR.Mike1D.Amelia
                     }
                     else if (!_outletBottomLevels.TryGetValue(startNode, out upLevel))
                     {
-                        throw new Mike1DException("Expected start sewer node, node " + reach1.StartConnection.NodeId);
+                        throw new Mike1DException("Expected start sewer node, node " + reach.StartConnection.NodeId);
                     }
                 }
 
@@ -1311,7 +1307,7 @@ namespace LANNOLOR.Mike1D.Amelia
                     }
                     else if (!_outletBottomLevels.TryGetValue(endNode, out downLevel))
                     {
-                        throw new Mike1DException("Expected downstream sewer node, node " + reach1.EndConnection.NodeId);
+                        throw new Mike1DException("Expected downstream sewer node, node " + reach.EndConnection.NodeId);
                     }
                 }
 
@@ -1323,7 +1319,7 @@ namespace LANNOLOR.Mike1D.Amelia
                 {
                     // Example: a length of 100 with Grid 5 gives a MaximumDx of about 40. The
                     // small added term keeps the split from landing just on the limit.
-                    reach1.MaximumDx = 2 * length / msmLink.Grid.Value + 0.000001;
+                    reach.MaximumDx = 2 * length / msmLink.Grid.Value + 0.000001;
                 }
 
                 // A null PMApprNo counts as a pressure link. Both end nodes are sealed unless they
@@ -1550,13 +1546,13 @@ namespace LANNOLOR.Mike1D.Amelia
                         continue;
 
                     case 5:
-                        var basin2 = new Basin();
+                        var infiltrationBasin = new Basin();
 
-                        basin2.Cover = CreateCover(msmNode, checker);
-                        basin2.Geometry = new BasinGeometry(CreateBasinData(msmNode));
-                        basin2.InfiltrationParameters = CreateInfiltrationData(msmNode);
+                        infiltrationBasin.Cover = CreateCover(msmNode, checker);
+                        infiltrationBasin.Geometry = new BasinGeometry(CreateBasinData(msmNode));
+                        infiltrationBasin.InfiltrationParameters = CreateInfiltrationData(msmNode);
                         hdParameters.InitialConditions.WaterLevelDepth.AddValue(msmNode.MUID, new HDWaterLevelDepth(true, msmNode.InitialWL.GetValueOrDefault()));
-                        engineNode = basin2;
+                        engineNode = infiltrationBasin;
                         break;
                     default:
                         throw new Mike1DException("Type No for node unknown");
@@ -1598,12 +1594,12 @@ namespace LANNOLOR.Mike1D.Amelia
 
                 checker.Check(msmNode.MUID, "Id");
 
-                var engineSewerNode = engineNode as IVolumeNode;
-                if (engineSewerNode != null)
+                var volumeNode = engineNode as IVolumeNode;
+                if (volumeNode != null)
                 {
                     // This overwrites the value set above, and an undefined MaxInlet becomes
                     // unlimited.
-                    engineSewerNode.MaxInflowFromSurface = IsDefined(msmNode.MaxInlet) ? msmNode.MaxInlet.Value : double.MaxValue;
+                    volumeNode.MaxInflowFromSurface = IsDefined(msmNode.MaxInlet) ? msmNode.MaxInlet.Value : double.MaxValue;
 
                     IHeadLossParameterSet headLoss;
                     // With individual head loss, only the calculation method comes from the
@@ -1613,7 +1609,7 @@ namespace LANNOLOR.Mike1D.Amelia
                     {
                         if (network.HeadLossParameterTable.TryGetValue(msmNode.LossParID, out headLoss))
                         {
-                            engineSewerNode.HeadLossParameterSet = headLoss;
+                            volumeNode.HeadLossParameterSet = headLoss;
                         }
                     }
                     else
@@ -1629,7 +1625,7 @@ namespace LANNOLOR.Mike1D.Amelia
                                 throw new Mike1DException("debug");
 
                             }
-                            engineSewerNode.HeadLossParameterSet = new HeadLossParameterSet
+                            volumeNode.HeadLossParameterSet = new HeadLossParameterSet
                             {
                                 ID = string.Empty,
                                 HeadLossCalculationMethod = headLoss.HeadLossCalculationMethod,
@@ -1640,7 +1636,7 @@ namespace LANNOLOR.Mike1D.Amelia
                         }
                     }
 
-                    if (engineSewerNode.HeadLossParameterSet == null)
+                    if (volumeNode.HeadLossParameterSet == null)
                     {
                         DiagnosticItemID item = new DiagnosticItemID("MU_ERR_NoHeadlossDefined", msmNode.MUID);
                         item.SetLocation(msmNode.MUID);
@@ -1802,8 +1798,7 @@ namespace LANNOLOR.Mike1D.Amelia
                     _diagnostics.Warning(new DiagnosticItemID("MU_WAR_WaterLevelOfBasinMustBeIncreasing", msmNode.GeometryID));
                 }
 
-                var triple = new XYZTriple(lvl, elev, area);
-                basinData.Add(triple);
+                basinData.Add(new XYZTriple(lvl, elev, area));
 
                 lastLevel = lvl;
             }
@@ -1831,8 +1826,7 @@ namespace LANNOLOR.Mike1D.Amelia
                 // height gap. Example: area 3.14 and a gap of 2 give a radius of 1, so the
                 // elevation rises by 2.
                 var newElev = lastElev + Math.Sqrt(lastArea / Math.PI) * (msmNode.GroundLevel.Value - basinData.XValues[basinData.XValues.Length - 1]);
-                var extraPair = new XYZTriple(msmNode.GroundLevel.Value, newElev, lastArea);
-                basinData.Add(extraPair);
+                basinData.Add(new XYZTriple(msmNode.GroundLevel.Value, newElev, lastArea));
             }
 
             return basinData;
