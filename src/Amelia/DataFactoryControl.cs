@@ -52,8 +52,6 @@ namespace LANNOLOR.Mike1D.Amelia
 
             _controlData = new ControlData();
 
-            var mikeURBANParameterChecker = new Checker(_diagnostics);
-
             // The simulation start is passed on to CreateAction but is not read there.
             PopulateControlData(mike1DData.SimulationStart);
 
@@ -174,8 +172,8 @@ namespace LANNOLOR.Mike1D.Amelia
                         XYTable xyTable = new XYTable(tableData.Count);
                         for (int i = 0; i < tableData.Count; i++)
                         {
-                            var ms_TabD = tableData[i];
-                            xyTable.Set(i, new XYPair(ms_TabD.Value1.GetValueOrDefault(), ms_TabD.Value2.GetValueOrDefault()));
+                            var row = tableData[i];
+                            xyTable.Set(i, new XYPair(row.Value1.GetValueOrDefault(), row.Value2.GetValueOrDefault()));
                         }
                         xyTable.Sort();
 
@@ -197,9 +195,9 @@ namespace LANNOLOR.Mike1D.Amelia
                         var dateTable = new DateTimeYTable(tableData.Count);
                         for (int i = 0; i < tableData.Count; i++)
                         {
-                            var ms_TabD = tableData[i];
-                            dateTable.XValues[i] = ms_TabD.DateTime.GetValueOrDefault();
-                            dateTable.YValues[i] = ms_TabD.Value2.GetValueOrDefault();
+                            var row = tableData[i];
+                            dateTable.XValues[i] = row.DateTime.GetValueOrDefault();
+                            dateTable.YValues[i] = row.Value2.GetValueOrDefault();
                         }
                         _controlData.TableInfos.Add(curveTable.MUID, dateTable);
                     }
@@ -207,23 +205,23 @@ namespace LANNOLOR.Mike1D.Amelia
             }
         }
 
-        private void SetPIDControls(msm_RTCPID pidID, ActionPID actionPID)
+        private void SetPIDControls(msm_RTCPID pidData, ActionPID actionPID)
         {
             // A missing PID row is an error, not a skip, so the PID entry must be looked up before
             // this call.
-            if (pidID == null)
+            if (pidData == null)
                 throw new Mike1DException("PID not found");
 
             // Missing times become zero seconds and missing factors and weights become zero.
-            actionPID.IntegrationPeriod = TimeSpan.FromSeconds(pidID.ITime.GetValueOrDefault());
-            actionPID.DerivationPeriod = TimeSpan.FromSeconds(pidID.DTime.GetValueOrDefault());
-            actionPID.ProportionalityFactor = pidID.PFactor.GetValueOrDefault();
-            actionPID.WeightTimeStep1 = pidID.Alpha1.GetValueOrDefault();
-            actionPID.WeightTimeStep2 = pidID.Alpha2.GetValueOrDefault();
-            actionPID.WeightTimeStep3 = pidID.Alpha3.GetValueOrDefault();
+            actionPID.IntegrationPeriod = TimeSpan.FromSeconds(pidData.ITime.GetValueOrDefault());
+            actionPID.DerivationPeriod = TimeSpan.FromSeconds(pidData.DTime.GetValueOrDefault());
+            actionPID.ProportionalityFactor = pidData.PFactor.GetValueOrDefault();
+            actionPID.WeightTimeStep1 = pidData.Alpha1.GetValueOrDefault();
+            actionPID.WeightTimeStep2 = pidData.Alpha2.GetValueOrDefault();
+            actionPID.WeightTimeStep3 = pidData.Alpha3.GetValueOrDefault();
         }
 
-        private IAction CreateAction(ControlStateMachine control, msm_RTC rtcControl, msm_RTCRule rtcRule, Dictionary<string, msm_RTCPID> pidToPIDData, Dictionary<string, IControllable> structureDictionary, DateTime simulationStartTime)
+        private IAction CreateAction(ControlStateMachine stateMachine, msm_RTC rtcControl, msm_RTCRule rtcRule, Dictionary<string, msm_RTCPID> pidToPIDData, Dictionary<string, IControllable> structureDictionary, DateTime simulationStartTime)
         {
             string structureID;
             // Each structure type reads its own ID column. Any other type number is reported and
@@ -270,7 +268,7 @@ namespace LANNOLOR.Mike1D.Amelia
             // Rules of one control whose action IDs match share a single action, so the
             // type-specific setup below runs only once per action ID and the target description is
             // added only once.
-            IAction action = control.Actions.Find(a => a.Id == actionIdOn);
+            IAction action = stateMachine.Actions.Find(a => a.Id == actionIdOn);
             if (action != null)
                 return action;
 
@@ -279,12 +277,12 @@ namespace LANNOLOR.Mike1D.Amelia
             {
                 case 1:
                     targetControl = "StartStopLevel";
-                    action = control.GetOrCreateAction(actionIdOn, ActionTypes.SimpleSetOperatorAction);
+                    action = stateMachine.GetOrCreateAction(actionIdOn, ActionTypes.SimpleSetOperatorAction);
                     break;
 
                 case 2:
                     targetControl = "Set";
-                    var pid = (ActionPID)control.GetOrCreateAction(actionIdOn, ActionTypes.PIDSetOperatorAction);
+                    var pid = (ActionPID)stateMachine.GetOrCreateAction(actionIdOn, ActionTypes.PIDSetOperatorAction);
                     // If the PID reference is missing or unknown, an error is logged but the PID
                     // action is still built and returned with default settings.
                     if (!string.IsNullOrEmpty(rtcRule.PID) && pidToPIDData.ContainsKey(rtcRule.PID))
@@ -308,7 +306,7 @@ namespace LANNOLOR.Mike1D.Amelia
                 case 6:
                 case 7:
                     targetControl = "Set";
-                    action = control.GetOrCreateAction(actionIdOn, ActionTypes.SimpleSetAction);
+                    action = stateMachine.GetOrCreateAction(actionIdOn, ActionTypes.SimpleSetAction);
                     break;
 
                 default:
@@ -367,12 +365,12 @@ namespace LANNOLOR.Mike1D.Amelia
                         if (rtcRule.ControlTypeNo == 2)
                         {
                             if (!p.IsVariableSpeed)
-                                _diagnostics.Error(new DiagnosticItemID("CT_ERR_PIDControlAttachedToNonVarSpeedPump", action.Id, ((IStructure)p).ID));
+                                _diagnostics.Error(new DiagnosticItemID("CT_ERR_PIDControlAttachedToNonVarSpeedPump", action.Id, p.ID));
 
                             p.DischargeControlActive = true;
                             p.StartStopLevelControlActive = false;
 
-                            ((IStructure)p).Implicit = false;
+                            p.Implicit = false;
                         }
                         else
                         {
@@ -470,8 +468,8 @@ namespace LANNOLOR.Mike1D.Amelia
                     // stored 50 becomes 0.5. The factor is set earlier in this call, so reaching
                     // here a second time for the same action would shrink it again, but the early
                     // return above prevents that.
-                    if (action is ActionPID a4)
-                        a4.ProportionalityFactor *= 0.01;
+                    if (action is ActionPID pidAction)
+                        pidAction.ProportionalityFactor *= 0.01;
                     break;
             }
 
@@ -484,11 +482,11 @@ namespace LANNOLOR.Mike1D.Amelia
         }
 
         /// <summary>
-        /// Builds an ID of the form function ID, "_Action_on", structure type, "_", structure ID.
+        /// Builds an ID of the form rule ID, "_Action_on", structure type, "_", structure ID.
         /// For rule R1 on pump P7 this gives "R1_Action_onPump_P7". Structure types 3 and 4 both
         /// produce "Orifice".
         /// </summary>
-        private string CreateActionId(string functionId, msm_RTC msmRTC)
+        private string CreateActionId(string ruleId, msm_RTC msmRTC)
         {
             string structureType;
             string structureId;
@@ -524,8 +522,7 @@ namespace LANNOLOR.Mike1D.Amelia
                     return null;
             }
 
-            var actionId = functionId + "_Action_on" + structureType + "_" + structureId;
-            return actionId;
+            return ruleId + "_Action_on" + structureType + "_" + structureId;
         }
 
         /// <summary>
@@ -801,16 +798,14 @@ namespace LANNOLOR.Mike1D.Amelia
                 // The IDs are built from the link MUID, so a link "L1" gives "L1RegulationSetQ",
                 // "L1Regulated", "L1UseQPoint" and "L1Q". Two links whose MUIDs join into the same
                 // string would collide when target descriptions are added.
-                var id1 = msmLink.MUID + "RegulationSetQ";
-                var id2 = msmLink.MUID + "Regulated";
-                var action1 = controlStateMachine.GetOrCreateAction(id1, ActionTypes.SimpleSetAction);
-                var d1 = new ActionTargetDescription { TargetControl = "set", TargetId = id2 };
-                _controlData.ActionTargetDescriptions.Add(id1, d1);
+                var idSetQ = msmLink.MUID + "RegulationSetQ";
+                var idRegulated = msmLink.MUID + "Regulated";
+                var actionSetQ = controlStateMachine.GetOrCreateAction(idSetQ, ActionTypes.SimpleSetAction);
+                _controlData.ActionTargetDescriptions.Add(idSetQ, new ActionTargetDescription { TargetControl = "set", TargetId = idRegulated });
 
-                var id3 = msmLink.MUID + "UseQPoint";
-                var action2 = controlStateMachine.GetOrCreateAction(id3, ActionTypes.CreateUseQPointAction);
-                var d3 = new ActionTargetDescription { TargetId = id2, TargetControl = "UseQPoint" };
-                _controlData.ActionTargetDescriptions.Add(id3, d3);
+                var idUseQPoint = msmLink.MUID + "UseQPoint";
+                var actionUseQPoint = controlStateMachine.GetOrCreateAction(idUseQPoint, ActionTypes.CreateUseQPointAction);
+                _controlData.ActionTargetDescriptions.Add(idUseQPoint, new ActionTargetDescription { TargetId = idRegulated, TargetControl = "UseQPoint" });
 
                 // The indexer throws if the link's function ID has no curve table rows. Null
                 // values in the table also throw, because they are read with .Value.
@@ -824,11 +819,11 @@ namespace LANNOLOR.Mike1D.Amelia
                 // A stable sort keeps rows with the same X in their stored order.
                 tableInfo.SortStable();
 
-                var id4 = msmLink.MUID + "Q";
-                ISensor<double> qTableSensor = _controlData.GetOrCreateSensor<double>(id4, SensorLocationType.Unknown);
+                var idQ = msmLink.MUID + "Q";
+                ISensor<double> qTableSensor = _controlData.GetOrCreateSensor<double>(idQ, SensorLocationType.Unknown);
                 // Sensor IDs are shared by node, so links that use the same control node reuse one
                 // water level sensor and one description.
-                if (!_controlData.SensorDescriptions.ContainsKey(id4))
+                if (!_controlData.SensorDescriptions.ContainsKey(idQ))
                 {
                     var sensorDescription = new SensorDescription
                     {
@@ -836,12 +831,12 @@ namespace LANNOLOR.Mike1D.Amelia
                         Quantity = new Quantity(eumItem.eumIDischarge, "UnderlyingHDQGridPointDischarge"),
                         Location = new Location(msmLink.MUID, 0)
                     };
-                    _controlData.SensorDescriptions.Add(id4, sensorDescription);
+                    _controlData.SensorDescriptions.Add(idQ, sensorDescription);
                 }
 
-                var id5 = msmLink.ControlNodeAID + "WaterLevel";
-                var topLevelSensor = _controlData.GetOrCreateSensor<double>(id5, SensorLocationType.Unknown);
-                if (!_controlData.SensorDescriptions.ContainsKey(id5))
+                var idControlNodeA = msmLink.ControlNodeAID + "WaterLevel";
+                var topLevelSensor = _controlData.GetOrCreateSensor<double>(idControlNodeA, SensorLocationType.Unknown);
+                if (!_controlData.SensorDescriptions.ContainsKey(idControlNodeA))
                 {
                     var sensorDescription = new SensorDescription
                     {
@@ -849,7 +844,7 @@ namespace LANNOLOR.Mike1D.Amelia
                         LocationId = msmLink.ControlNodeAID,
                         Quantity = Quantity.Create(PredefinedQuantity.WaterLevel)
                     };
-                    _controlData.SensorDescriptions.Add(id5, sensorDescription);
+                    _controlData.SensorDescriptions.Add(idControlNodeA, sensorDescription);
                 }
 
                 IExpression<double> QSetExpression = null;
@@ -859,7 +854,7 @@ namespace LANNOLOR.Mike1D.Amelia
                     case 1:
                         // Each link gets its own copy of the table under a unique ID starting
                         // "a:", so tables from different links do not collide.
-                        string idTable1 = _controlData.TableInfos.CreateUniqueId(string.Format("a:{0}", id2));
+                        string idTable1 = _controlData.TableInfos.CreateUniqueId(string.Format("a:{0}", idRegulated));
                         _controlData.TableInfos.Add(idTable1, tableInfo);
                         var idC1 = expressionFactory.CreateConstant(idTable1);
                         QSetExpression = (IExpression<double>)expressionFactory.CreateFunction("TableLookup", idC1, topLevelSensor);
@@ -883,29 +878,29 @@ namespace LANNOLOR.Mike1D.Amelia
                         // alone.
                         var diff = Operations.DoubleOp.Sub(topLevelSensor, bottomLevelSensor);
 
-                        string idTable2 = _controlData.TableInfos.CreateUniqueId(string.Format("a:{0}", id2));
+                        string idTable2 = _controlData.TableInfos.CreateUniqueId(string.Format("a:{0}", idRegulated));
                         _controlData.TableInfos.Add(idTable2, tableInfo);
                         var idC2 = expressionFactory.CreateConstant(idTable2);
                         QSetExpression = (IExpression<double>)expressionFactory.CreateFunction("TableLookup", idC2, diff);
                         break;
                 }
 
-                ((ActionSet)action1).ValueExpression.Evaluator = QSetExpression;
+                ((ActionSet)actionSetQ).ValueExpression.Evaluator = QSetExpression;
 
                 //add state transition table
                 var tab = new StateTransitionTable();
 
                 var condition = new LogicalCondition();
-                var state1 = controlStateMachine.CreateState(action1);
-                var state2 = controlStateMachine.CreateState(action2);
+                var stateRegulated = controlStateMachine.CreateState(actionSetQ);
+                var stateUseQPoint = controlStateMachine.CreateState(actionUseQPoint);
 
                 // The regulated state is chosen only while the measured link discharge is strictly
                 // greater than the table set-point; in every other step, including equality, the
                 // row with no condition falls through to the UseQPoint state.
-                IExpression<bool> logicalExpression = Operations.DoubleOp.Greater((IExpression<double>)qTableSensor, QSetExpression);
+                IExpression<bool> logicalExpression = Operations.DoubleOp.Greater(qTableSensor, QSetExpression);
                 condition.Add(logicalExpression, expressionFactory);
-                tab.Add(condition, state1);
-                tab.Add(null, state2);
+                tab.Add(condition, stateRegulated);
+                tab.Add(null, stateUseQPoint);
                 controlStateMachine.SetGlobalStateTransitionTable(tab);
                 _controlData.ControlStateMachines.Add(controlStateMachine);
 
