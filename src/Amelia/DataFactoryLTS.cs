@@ -85,9 +85,7 @@ namespace LANNOLOR.Mike1D.Amelia
                         if (hotStartFile.ExtensionIs(".prf"))
                         {
                             hotStartFile.Extension = ".res1d";
-                            string id = "MU_WAR_HotstartFileTypeChangedToRes1d";
-                            object[] param = new object[] { hotStartFile.FileName };
-                            _diagnostics.Warning(new DiagnosticItemID(id, param));
+                            _diagnostics.Warning(new DiagnosticItemID("MU_WAR_HotstartFileTypeChangedToRes1d", hotStartFile.FileName));
                         }
                     }
 
@@ -247,9 +245,7 @@ namespace LANNOLOR.Mike1D.Amelia
                 // only produces a warning naming the group's MUID.
                 if (ltsRuntimeStopConditionCollection.Count == 0)
                 {
-                    string id = "MU_WAR_LTSRuntimeStopConditionIsEmpty";
-                    object[] param = { ltsRunM.MUID };
-                    _diagnostics.Warning(new DiagnosticItemID(id, param));
+                    _diagnostics.Warning(new DiagnosticItemID("MU_WAR_LTSRuntimeStopConditionIsEmpty", ltsRunM.MUID));
                 }
                 else 
                 {
