@@ -74,44 +74,44 @@ namespace LANNOLOR.Mike1D.Amelia
                 _crossSectionDictionary.Add(row.MUID, row);
             }
 
-            // Load all road links
-            IEnumerable<msm_Link> roadLinks = _dataSource.GetAllRows<msm_Link>();
+            // Load all links
+            IEnumerable<msm_Link> msmLinks = _dataSource.GetAllRows<msm_Link>();
             IEnumerable<ms_TopoD> allTopoD = _dataSource.GetAllRows<ms_TopoD>();
 
-            // Create cross sections for each road link based on its type
-            foreach (var roadLink in roadLinks)
+            // Create cross sections for each link based on its type
+            foreach (var msmLink in msmLinks)
             {
               // Each link is wrapped on its own, so a failure in one link is reported with its
               // MUID and the loop carries on with the next.
               try
               {
-                  if (!IsDefined(roadLink.MUID))
+                  if (!IsDefined(msmLink.MUID))
                   {
                       _diagnostics.Error(new DiagnosticItemID("MU_ERR_ReachWithoutID"));
                       continue;
                   }
 
-                  checker.Description = "Link '" + roadLink.MUID + "'";
+                  checker.Description = "Link '" + msmLink.MUID + "'";
 
                   CrossSectionFactory xsFactory = new CrossSectionFactory();
 
                   // TypeNo.Value throws if the link type is missing; that is caught below and
                   // reported for this link.
-                  muDMLinkCrossSectionType xsType = DataFactoryNetwork.GetLinkType(roadLink.TypeNo.Value);
+                  muDMLinkCrossSectionType xsType = DataFactoryNetwork.GetLinkType(msmLink.TypeNo.Value);
 
                   switch (xsType)
                   {
                       case muDMLinkCrossSectionType.Circular:
-                          if (!checker.Check(roadLink.Diameter, "Diameter")) continue;
-                          xsFactory.BuildCircularPreprocessed(roadLink.Diameter.Value, StandardCrossSectionType.Circular);
+                          if (!checker.Check(msmLink.Diameter, "Diameter")) continue;
+                          xsFactory.BuildCircularPreprocessed(msmLink.Diameter.Value, StandardCrossSectionType.Circular);
                           break;
 
                       case muDMLinkCrossSectionType.CRS:
                           {
-                              checker.Check(roadLink.CrsID, "CrsId");
+                              checker.Check(msmLink.CrsID, "CrsId");
                               // The indexer throws KeyNotFoundException if CrsID is not in the
                               // dictionary; the catch reports it against this link.
-                              bool successfullyRead = ReadRawCrossSection(_crossSectionDictionary[roadLink.CrsID], xsFactory);
+                              bool successfullyRead = ReadRawCrossSection(_crossSectionDictionary[msmLink.CrsID], xsFactory);
                               // A false result means the raw data failed its checks and the error
                               // is already reported, so no section or resistance is set for the
                               // link.
@@ -120,21 +120,21 @@ namespace LANNOLOR.Mike1D.Amelia
                           break;
 
                       case muDMLinkCrossSectionType.Rectangular:
-                          checker.Check(roadLink.Width, "Width");
-                          checker.Check(roadLink.Height, "Height");
-                          xsFactory.BuildRectangularPolygon(roadLink.Width.Value, roadLink.Height.Value, 50);
+                          checker.Check(msmLink.Width, "Width");
+                          checker.Check(msmLink.Height, "Height");
+                          xsFactory.BuildRectangularPolygon(msmLink.Width.Value, msmLink.Height.Value, 50);
                           xsFactory.SetTopExtension(TopExtensionType.ClosedOnBothSides);
                           xsFactory.SetResistanceDistribution(ResistanceDistribution.TypicalRiverPreprocessed);
                           break;
 
                       case muDMLinkCrossSectionType.Oshape:
-                          checker.Check(roadLink.Diameter, "Diameter");
-                          xsFactory.BuildCircularPreprocessed(roadLink.Diameter.Value, StandardCrossSectionType.Oshape);
+                          checker.Check(msmLink.Diameter, "Diameter");
+                          xsFactory.BuildCircularPreprocessed(msmLink.Diameter.Value, StandardCrossSectionType.Oshape);
                           break;
 
                       case muDMLinkCrossSectionType.EggShape:
-                          checker.Check(roadLink.Diameter, "Diameter");
-                          xsFactory.BuildCircularPreprocessed(roadLink.Diameter.Value, StandardCrossSectionType.Eggshape);
+                          checker.Check(msmLink.Diameter, "Diameter");
+                          xsFactory.BuildCircularPreprocessed(msmLink.Diameter.Value, StandardCrossSectionType.Eggshape);
                           break;
 
                       case muDMLinkCrossSectionType.CRSIrregular:
@@ -148,7 +148,7 @@ namespace LANNOLOR.Mike1D.Amelia
                               {
                                 // A link without a topography id can never match, so it falls
                                 // through to the no-section error below.
-                                if (IsDefined(roadLink.TopographyID) && topoD.TopoId == roadLink.TopographyID)
+                                if (IsDefined(msmLink.TopographyID) && topoD.TopoId == msmLink.TopographyID)
                                 {
                                     topoDFound = true;
                                     checker.Check(topoD.CrsID, "CrsId");
@@ -157,7 +157,7 @@ namespace LANNOLOR.Mike1D.Amelia
                                     {
                                         // The chainage and bottom level of the topography row
                                         // place the section along the link.
-                                        ZLocation location = new ZLocation(roadLink.MUID, topoD.Chainage.Value) { Z = topoD.BottomLevel.Value };
+                                        ZLocation location = new ZLocation(msmLink.MUID, topoD.Chainage.Value) { Z = topoD.BottomLevel.Value };
                                         xsFactory.SetLocation(location);
                                         // When VarManNo is 1 the topography row's Manning values
                                         // win over link and material values.
@@ -184,7 +184,7 @@ namespace LANNOLOR.Mike1D.Amelia
                                         }
                                         else
                                         {
-                                            SetResistanceFromLinkOrMaterial(roadLink, xsFactory);
+                                            SetResistanceFromLinkOrMaterial(msmLink, xsFactory);
                                         }
 
                                         _crossSections.Add(xsFactory.GetCrossSection());
@@ -194,7 +194,7 @@ namespace LANNOLOR.Mike1D.Amelia
 
                             if(!topoDFound)
                             {
-                            _diagnostics.Error(new DiagnosticItemID("MU_ERR_NoXSDefinedOnLink", roadLink.MUID));
+                            _diagnostics.Error(new DiagnosticItemID("MU_ERR_NoXSDefinedOnLink", msmLink.MUID));
                             }
                           }
                           break;
@@ -208,27 +208,27 @@ namespace LANNOLOR.Mike1D.Amelia
                   if (xsType == muDMLinkCrossSectionType.Circular || xsType == muDMLinkCrossSectionType.EggShape || xsType == muDMLinkCrossSectionType.Oshape)
                   {
                       // Warning - check is made twice since link type can be changed from circular to egg/oval but need to make sure they are set since diameter is not always checked above
-                      if (roadLink.Diameter <= 0 && roadLink.Diameter != null)
+                      if (msmLink.Diameter <= 0 && msmLink.Diameter != null)
                       {
-                          _diagnostics.Error(new DiagnosticItemID("MU_ERR_XSZeroDiameter", roadLink.MUID));
+                          _diagnostics.Error(new DiagnosticItemID("MU_ERR_XSZeroDiameter", msmLink.MUID));
                       }
                   }
 
                   if (xsType == muDMLinkCrossSectionType.Rectangular)
                   {
                       // Warning - check is made twice since link type can be changed from rectangle to reg. CRS but need to make sure they are set since height is not always checked above
-                      if (roadLink.Height <= 0 && roadLink.Height != null)
+                      if (msmLink.Height <= 0 && msmLink.Height != null)
                       {
-                          _diagnostics.Error(new DiagnosticItemID("MU_ERR_XSZeroHeight", roadLink.MUID));
+                          _diagnostics.Error(new DiagnosticItemID("MU_ERR_XSZeroHeight", msmLink.MUID));
                       }
                   }
 
                   if (xsType == muDMLinkCrossSectionType.Rectangular)
                   {
                       // Warning - check is made twice since link type can be changed from rectangle to reg. CRS but need to make sure they are set since width is not always checked above
-                      if (roadLink.Width <= 0 && roadLink.Width != null)
+                      if (msmLink.Width <= 0 && msmLink.Width != null)
                       {
-                          _diagnostics.Error(new DiagnosticItemID("MU_ERR_XSZeroWidth", roadLink.MUID));
+                          _diagnostics.Error(new DiagnosticItemID("MU_ERR_XSZeroWidth", msmLink.MUID));
                       }
                   }
 
@@ -236,36 +236,36 @@ namespace LANNOLOR.Mike1D.Amelia
                   // friction is applied only to the other types.
                   if (xsType != muDMLinkCrossSectionType.CRSIrregular)
                   {
-                      if (roadLink.FricNo.HasValue)
+                      if (msmLink.FricNo.HasValue)
                       {
                           // FricNo 3 means Manning values are given on the link itself; other
                           // values, or no value, defer to the link or material rules.
-                          if (roadLink.FricNo.Value == 3)
+                          if (msmLink.FricNo.Value == 3)
                           {
                               FlowResistance flowResistance = new FlowResistance { Formulation = ResistanceFormulation.ManningN };
                               // Equal bottom and top values give a single Manning number;
                               // different ones are interpolated vertically with ManExp.
-                              if (roadLink.ManBott.Value == roadLink.ManTop.Value)
+                              if (msmLink.ManBott.Value == msmLink.ManTop.Value)
                               {
                                   flowResistance.ResistanceDistribution = ResistanceDistribution.TypicalRiverPreprocessed;
-                                  flowResistance.ResistanceValue = roadLink.ManBott.Value;
+                                  flowResistance.ResistanceValue = msmLink.ManBott.Value;
                               }
                               else
                               {
                                   flowResistance.ResistanceDistribution = ResistanceDistribution.VerticalInterpolation;
-                                  flowResistance.SetExponentValues(roadLink.ManExp.Value, roadLink.ManBott.Value, roadLink.ManTop.Value);
+                                  flowResistance.SetExponentValues(msmLink.ManExp.Value, msmLink.ManBott.Value, msmLink.ManTop.Value);
                               }
 
                               xsFactory.SetFlowResistance(flowResistance);
                           }
                           else
                           {
-                              SetResistanceFromLinkOrMaterial(roadLink, xsFactory);
+                              SetResistanceFromLinkOrMaterial(msmLink, xsFactory);
                           }
                       }
                       else
                       {
-                          SetResistanceFromLinkOrMaterial(roadLink, xsFactory);
+                          SetResistanceFromLinkOrMaterial(msmLink, xsFactory);
                       }
                   }
 
@@ -274,22 +274,22 @@ namespace LANNOLOR.Mike1D.Amelia
                   {
                       // Only one global section may exist per link; a second one is reported and
                       // the link is skipped.
-                      ICrossSection existingXS = _crossSections.FindGlobalCrossSection(roadLink.MUID, crossSection.TopoID);
+                      ICrossSection existingXS = _crossSections.FindGlobalCrossSection(msmLink.MUID, crossSection.TopoID);
                       if (existingXS != null)
                       {
-                          _diagnostics.Error("MU_ERR_GlobalCrossSectionAlreadyDefined", existingXS.Location.ID, roadLink.MUID);
+                          _diagnostics.Error("MU_ERR_GlobalCrossSectionAlreadyDefined", existingXS.Location.ID, msmLink.MUID);
                           continue;
                       }
 
                       // Chainage -1.0 marks the section as global for the whole link rather than
                       // at a point along it.
-                      crossSection.Location = new ZLocation(roadLink.MUID, -1.0);
-                      _crossSections.AddGlobal(crossSection, roadLink.MUID);
+                      crossSection.Location = new ZLocation(msmLink.MUID, -1.0);
+                      _crossSections.AddGlobal(crossSection, msmLink.MUID);
                   }
               }
               catch (Exception e)
               {
-                  _diagnostics.Error(new DiagnosticItemID("MU_ERR_CouldNotReachXSForLink", roadLink.MUID, e.Message));
+                  _diagnostics.Error(new DiagnosticItemID("MU_ERR_CouldNotReachXSForLink", msmLink.MUID, e.Message));
               }
             }
 
@@ -425,25 +425,23 @@ namespace LANNOLOR.Mike1D.Amelia
 
             // A depth-dependent section takes its resistance from the material only, as a constant
             // Manning M value, and returns before any link friction is read.
-            ResistanceDepthDependence chezyDepthDependence = XSFactory.GetDepthDependence();
+            ResistanceDepthDependence depthDependence = XSFactory.GetDepthDependence();
             FlowResistance flowResistance = new FlowResistance();
 
             // Get resistance from material
-            if (ResistanceDepthDependence.Dependent == chezyDepthDependence)
+            if (ResistanceDepthDependence.Dependent == depthDependence)
             {
                 // Without a material id no resistance is set for the section, only the error.
                 if (!IsDefined(crsLink.MaterialID))
                 {
-                    DiagnosticItemID diagnosticItemID = new DiagnosticItemID("MU_ERR_XSWithoutMaterialID", crsLink.MUID);
-                    _diagnostics.Error(diagnosticItemID);
+                    _diagnostics.Error(new DiagnosticItemID("MU_ERR_XSWithoutMaterialID", crsLink.MUID));
                     return;
                 }
 
                 ms_Material material = _dataSource.Get<ms_Material>(crsLink.MaterialID);
                 if (material == null)
                 {
-                    DiagnosticItemID diagItem = new DiagnosticItemID("MU_ERR_MaterialNotFound", crsLink.MUID, crsLink.MaterialID);
-                    _diagnostics.Error(diagItem);
+                    _diagnostics.Error(new DiagnosticItemID("MU_ERR_MaterialNotFound", crsLink.MUID, crsLink.MaterialID));
                     return;
                 }
 
@@ -625,7 +623,7 @@ namespace LANNOLOR.Mike1D.Amelia
                 checker.Description = "Processed CRS data '" + CS.MUID + "'";
                 int count = processedData.Count;
                 double[] levels = new double[count];
-                double[] surfacesWidths = new double[count];
+                double[] surfaceWidths = new double[count];
                 double[] flowAreas = new double[count];
                 double[] hydraulicRadii = new double[count];
                 double[] additionalSurfaceArea = new double[count];
@@ -647,7 +645,7 @@ namespace LANNOLOR.Mike1D.Amelia
                     // Missing values fall back to 0 after the checker has reported them, so the
                     // arrays are always fully numeric.
                     levels[pos] = pcrsd.Level ?? 0;
-                    surfacesWidths[pos] = pcrsd.StorageWidth ?? 0;
+                    surfaceWidths[pos] = pcrsd.StorageWidth ?? 0;
                     flowAreas[pos] = pcrsd.FlowArea ?? 0;
                     hydraulicRadii[pos] = pcrsd.Radii ?? 0;
                     additionalSurfaceArea[pos] = pcrsd.AdditionalSurfaceArea ?? 0;
@@ -658,10 +656,10 @@ namespace LANNOLOR.Mike1D.Amelia
                 // width is forced to zero.
                 if (xsType == muDMCrossSectionRawDataType.ProcessedClosed)
                 {
-                    surfacesWidths[surfacesWidths.Length - 1] = 0;
+                    surfaceWidths[surfaceWidths.Length - 1] = 0;
                 }
 
-                xsFactory.SetProcessedData(levels, flowAreas, hydraulicRadii, surfacesWidths, additionalSurfaceArea, finiteResistanceFactor);
+                xsFactory.SetProcessedData(levels, flowAreas, hydraulicRadii, surfaceWidths, additionalSurfaceArea, finiteResistanceFactor);
             }
             else
             {
