@@ -108,13 +108,13 @@ namespace LANNOLOR.Mike1D.Amelia
                     // Rows with ApplyNo 0 are switched off. They register no model, so rows that
                     // refer to their id later report an unknown template.
                     if (elTemplate.ApplyNo == 0) continue;
-                    KeyValuePair<int, EcoLabModel> model;
+                    KeyValuePair<int, EcoLabModel> modelPair;
                     EcoLabModel elModel;
                     int index;
                     // Several rows can share one MUID, for example one per node or link. Only the
                     // first creates a model, and the rest add more locations to the same model
                     // index.
-                    if (!elIdDictionary.TryGetValue(elTemplate.MUID, out model))
+                    if (!elIdDictionary.TryGetValue(elTemplate.MUID, out modelPair))
                     {
                         // LocalId is the position in Models, taken before the Add. For example,
                         // the third distinct template gets index 2.
@@ -151,8 +151,8 @@ namespace LANNOLOR.Mike1D.Amelia
                     }
                     else
                     {
-                        elModel = model.Value;
-                        index = model.Key;
+                        elModel = modelPair.Value;
+                        index = modelPair.Key;
                     }
 
                     // A model is still created when the file name is null. Its template file is
@@ -170,7 +170,7 @@ namespace LANNOLOR.Mike1D.Amelia
                             // wins.
                             if (_elData.NetworkModel.HasGlobalValue)
                             {
-                                _diagnostics.Error("GE_ERR_Generic", string.Format("More than one ECO Lab template is defined as having Connection type 'All'"));
+                                _diagnostics.Error("GE_ERR_Generic", "More than one ECO Lab template is defined as having Connection type 'All'");
                             }
                             _elData.NetworkModel.GlobalValue = index;
                             break;
@@ -288,8 +288,7 @@ namespace LANNOLOR.Mike1D.Amelia
                         }
                         else
                         {
-                            int index = adComponentPair.Key;
-                            component.ADComponentIndex = index;
+                            component.ADComponentIndex = adComponentPair.Key;
                             // A missing ECO Lab id becomes 0. Components are sorted by this id
                             // later.
                             component.EcoLabId = elComponent.ID ?? 0;
