@@ -132,8 +132,7 @@ namespace LANNOLOR.Mike1D.Amelia
                 foreach (var coord in ipolygon.Shell.Coordinates)
                 {
                     // Z is always set to 0; only the plan outline is passed on.
-                    var point = Coordinate.CreateXYZ(coord.X, coord.Y, 0);
-                    geom.Add(point);
+                    geom.Add(Coordinate.CreateXYZ(coord.X, coord.Y, 0));
                 }
 
 			    var center = Coordinate.CreateXY(centerPointCalculated.X, centerPointCalculated.Y);
@@ -214,12 +213,12 @@ namespace LANNOLOR.Mike1D.Amelia
                     // Every active catchment gets a discharge twin with the suffixed name, copying
                     // the area, persons, time step and centre. The twin is kept in a separate list
                     // and is not added to the rainfall-runoff data.
-                    var c1 = new LANNOLOR.Mike1D.RainfallRunoffModule.CatchmentDischarge(dmCatchment.MUID + "CatchmentDischarge");
-                    c1.Area = c.Area;
-                    c1.Persons = c.Persons;
-                    c1.TimeStep = c.TimeStep;
-                    c1.CenterPoint = c.CenterPoint;
-                    _catchmentDischargeCatchments.Add(c1);
+                    var catchmentDischarge = new LANNOLOR.Mike1D.RainfallRunoffModule.CatchmentDischarge(dmCatchment.MUID + "CatchmentDischarge");
+                    catchmentDischarge.Area = c.Area;
+                    catchmentDischarge.Persons = c.Persons;
+                    catchmentDischarge.TimeStep = c.TimeStep;
+                    catchmentDischarge.CenterPoint = c.CenterPoint;
+                    _catchmentDischargeCatchments.Add(catchmentDischarge);
                 }
 				
 
@@ -314,15 +313,15 @@ namespace LANNOLOR.Mike1D.Amelia
 
 					// The collecting area follows the same absolute-or-percent rule as the LID
 					// area above, and both are multiplied by the number of units.
-					double area;
+					double collectingArea;
 					if (lidUsage.CollectingNo == 0 && lidUsage.CollectingNo.HasValue)
-						area = (lidUsage.CollectingArea * lidUsage.ReplicateNumber).Value;
+						collectingArea = (lidUsage.CollectingArea * lidUsage.ReplicateNumber).Value;
 					else
-						area = (lidUsage.CollectingAreaPercent * lidUsage.ReplicateNumber * ucatchment.Area).Value / 100;
+						collectingArea = (lidUsage.CollectingAreaPercent * lidUsage.ReplicateNumber * ucatchment.Area).Value / 100;
 
 					// The collecting area must cover at least the LID area; otherwise the
 					// deployment is reported and skipped.
-					if (area < lidArea)
+					if (collectingArea < lidArea)
 					{
 						_diagnostics.Error("GE_ERR_Generic",
 								   string.Format("Total Collecting area is less than the lid unit area for the lid '{0}'",
@@ -380,7 +379,7 @@ namespace LANNOLOR.Mike1D.Amelia
 						case LidTypes.GreenRoof:
 							lidObjectBase.Name = lidUsage.MUID;
 							lidObjectBase.Area = lidArea;
-							lidObjectBase.TotalCollectingArea = area;
+							lidObjectBase.TotalCollectingArea = collectingArea;
 							lidObjectBase.Width = lidUsage.Width ?? 0;
 							lidObjectBase.NumberOfUnits = lidUsage.ReplicateNumber.Value;
 							break;
@@ -388,7 +387,7 @@ namespace LANNOLOR.Mike1D.Amelia
 						case LidTypes.RainBarrel:
 							barrel.Name = lidUsage.MUID;
 							barrel.BarrelArea = lidArea;
-							barrel.TotalCollectingArea = area;
+							barrel.TotalCollectingArea = collectingArea;
 							barrel.Storage.Height = lidControl.Height.Value;
 							if (lidControl.DrainCapacityTypeNo == 0 && lidControl.DrainCapacityTypeNo.HasValue)
 							{
@@ -400,7 +399,7 @@ namespace LANNOLOR.Mike1D.Amelia
 								// Area-based drain capacity is divided by the total collecting
 								// area, so a capacity of 10 over 500 collecting area gives 0.02. A
 								// zero collecting area gives infinity or NaN here.
-								barrel.Storage.DrainageCapacity = (lidControl.DrainCapacityArea.Value/area);
+								barrel.Storage.DrainageCapacity = (lidControl.DrainCapacityArea.Value/collectingArea);
 							}
 							barrel.Storage.DrainageExponent = lidControl.Expon ?? 0;
 							barrel.Storage.DrainageOffset = lidControl.HOffset.Value;
@@ -477,7 +476,7 @@ namespace LANNOLOR.Mike1D.Amelia
 						{
 							// A null DrainCapacityArea lifts the division to null, which then
 							// defaults to 0; a zero area divides like the rain barrel branch.
-							storageLayer.Storage.DrainageCapacity = (lidControl.DrainCapacityArea / area).GetValueOrDefault();
+							storageLayer.Storage.DrainageCapacity = (lidControl.DrainCapacityArea / collectingArea).GetValueOrDefault();
 						}
 						storageLayer.Storage.DrainageExponent = lidControl.Expon.GetValueOrDefault();
 						storageLayer.Storage.DrainageOffset = lidControl.HOffset.GetValueOrDefault();
@@ -647,11 +646,11 @@ namespace LANNOLOR.Mike1D.Amelia
             // Stored percentages are turned into fractions here, so 35 becomes 0.35.
             catchment.ImperviousArea = (msmCatchment.ModelAImpArea ?? 0) / 100;
 
-	        var modelAlocalNo = msmCatchment.ModelALocalNo;
+	        var modelALocalNo = msmCatchment.ModelALocalNo;
 	        // Local number 1 reads parameters from a shared parameter set, and 2 reads them from
 	        // the catchment row. Any other value leaves the defaults, including the default
 	        // Method.
-	        if (modelAlocalNo == 1 && modelAlocalNo != null)
+	        if (modelALocalNo == 1 && modelALocalNo != null)
 	        {
                 MsmHParA hParA = _dataSource.Get<MsmHParA>(msmCatchment.ModelAParAID);
 	            if (hParA == null)
@@ -730,7 +729,7 @@ namespace LANNOLOR.Mike1D.Amelia
 
             // The configuration value is per hour and is divided by 3600 to give a per-second
             // rate. The query throws if the configuration row is missing.
-            catchment.InitialLossRecoveryRate = (double)_dataSource.GetDoublesWhereAndOrdered("m_Configuration", "ValueDouble",
+            catchment.InitialLossRecoveryRate = _dataSource.GetDoublesWhereAndOrdered("m_Configuration", "ValueDouble",
                 "MUID = 'RUNOFF_A_INITLOSS_RECOVER'")[0].Value / 3600.0;
             return catchment;
         }
@@ -877,11 +876,11 @@ namespace LANNOLOR.Mike1D.Amelia
 
                 }
             }
-            catchment.InitialLossRecoveryRate = (double)_dataSource.GetDoublesWhereAndOrdered("m_Configuration", "ValueDouble",
+            catchment.InitialLossRecoveryRate = _dataSource.GetDoublesWhereAndOrdered("m_Configuration", "ValueDouble",
                 "MUID = 'RUNOFF_C_INITLOSS_RECOVER'")[0].Value / 3600.0;
             // Both configuration rows must exist for any linear reservoir type, or indexing [0]
             // throws.
-            catchment.GlobalDryDepthLimit = (double)_dataSource.GetDoublesWhereAndOrdered("m_Configuration", "ValueDouble",
+            catchment.GlobalDryDepthLimit = _dataSource.GetDoublesWhereAndOrdered("m_Configuration", "ValueDouble",
                 "MUID = 'NL_CONCEPT_DRYDEPTH'")[0].Value;
             return catchment;
         }
