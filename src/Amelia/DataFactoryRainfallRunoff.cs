@@ -178,7 +178,7 @@ namespace LANNOLOR.Mike1D.Amelia
 					case 8:		// Rainfall dependent I&I (UHM)
 						c = PopulateRDIUHM(dmCatchment, area, center, geom);
 						break;
-					case 10:    // Rainfall dependend I&I (NAAMimic)
+					case 10:    // Rainfall dependent I&I (NAAMimic)
 						c = PopulateRDIC(dmCatchment, area, 5, center, geom);
 						break;
 					case 11:	// Rainfall dependent I&I (NLConcept)
